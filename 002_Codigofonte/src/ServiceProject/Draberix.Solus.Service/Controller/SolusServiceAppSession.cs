@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+
+namespace Draberix.Solus.Service.Controllers
+{
+    internal sealed class SolusServiceAppSession
+    {
+        public static EventLog Log = new EventLog { Source = "Draberix.Solus.Service" };
+        public static Thread ThreadInterna { get; set; }
+        public static Queue<ServiceProcess> FilaProcessos = new Queue<ServiceProcess>();
+
+        public static void ProcessarListasServices()
+        {
+            try
+            {
+                while (true)
+                {
+                    if (FilaProcessos != null )
+                        while (FilaProcessos.Count > 0)
+                        {
+                            try
+                            {
+                                var service = new InternalSolusService();
+                                service.ExecutarComandoGeral(FilaProcessos.Dequeue());
+                                service.Dispose();
+                                service = null;
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.WriteEntry(ex.Message, EventLogEntryType.Error);
+                            }
+                        }
+                    ThreadInterna.Join(30000);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.WriteEntry(ex.Message, EventLogEntryType.Error);
+            }
+        }   
+    }
+}
