@@ -4,6 +4,8 @@ using System.Threading;
 using Draberix.Database;
 using Draberix.Solus.Param;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace Draberix.Solus.Service
 {
     class Program

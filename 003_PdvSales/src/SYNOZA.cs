@@ -17,8 +17,8 @@ using Draberix.Sql_Assistant;
 using Draberix.Serialization;
 using Draberix.Solus;
 using Draberix.Solus.Param;
-using Draberix.Solus.EnviaCargaPdv;
-using Draberix.Solus.Service.Controller;
+using Draberix.Solus.EnviaCargaPDV;
+using Draberix.Solus.Service.Controllers;
 using System.ServiceModel;
 
 using PdvSales.Properties;
@@ -442,7 +442,7 @@ namespace PdvSales
                         try
                         {
                               if (!fItem.Flags.Servico && fItem.Ativo && (fItem.Qtde != 0)){
-                                    Functions2.AlteradorEstoque.Alterar_Estoque(fItem.CodBarra, fItem.Qtde, obs, MovEstoque.TipoMovimentacao.Saida, "VDAPDVITEM", CodOper, nomeOper, DtEmissao);                                    
+                                    Functions2.AlteradorEstoque.Alterar_Estoque(fItem.CodBarra, fItem.Qtde, obs, Draberix.Solus.MovEstoque.TipoMovimentacao.Saida, "VDAPDVITEM", CodOper, nomeOper, DtEmissao);                                    
                               }
                         }
                         catch
@@ -571,7 +571,7 @@ namespace PdvSales
                         {
                               if (item.Qtde != 0)
                               {
-                                    Functions2.AlteradorEstoque.Alterar_Estoque(item.CodBarra, item.Qtde, obs, MovEstoque.TipoMovimentacao.Entrada, "VDAPDVITEM", CodOper, nomeOper,DtMovto);
+                                    Functions2.AlteradorEstoque.Alterar_Estoque(item.CodBarra, item.Qtde, obs, Draberix.Solus.MovEstoque.TipoMovimentacao.Entrada, "VDAPDVITEM", CodOper, nomeOper,DtMovto);
                               }
                         }
                         catch

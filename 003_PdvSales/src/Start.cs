@@ -38,7 +38,7 @@ namespace PdvSales
                 assinfo.Title,
                 "Versão " + assinfo.Version,
                 assinfo.Product,
-                Properties.Resources.SplashSTV,
+                Properties.Resources.SplashSYNOZA,
                 false);
             launcher.AddProgress("Conectando banco de dados...");
 

@@ -497,7 +497,7 @@ namespace PdvSales
                         }
                     }
 
-                    Functions2.EnviarComandoServico(DataManager.MainDatabase.ConnectionParams, DataManager.Empresa.CNPJ, ComandoServico.EnviarFechamento, intIdFechamento);
+                    Functions2.EnviarComandoServico(DataManager.MainDatabase.ConnectionParams, DataManager.Empresa.CNPJ, ComandoServico.FechamentoCaixa, intIdFechamento);
                 }
                 else
                 {

@@ -1,0 +1,7 @@
+namespace Draberix.Help
+{
+    public static class WebHelp
+    {
+        public static string Path { get; set; }
+    }
+}
