@@ -31,7 +31,7 @@ namespace Testes
         public static void Executar(string sql)
         {
             using (var c = new MySqlConnection("Server=127.0.0.1;Port=" + DatabaseConnection.Config("Porta") + ";User ID=" +
-                DatabaseConnection.Config("Usuario") + ";Password=" + DatabaseConnection.Config("Senha") + ";AllowUserVariables=true"))
+                DatabaseConnection.Config("Usuario") + ";Password=" + DatabaseConnection.Config("Senha") + ";AllowUserVariables=true;AutoEnlist=false"))
             {
                 c.Open();
                 new MySqlCommand(sql, c).ExecuteNonQuery();

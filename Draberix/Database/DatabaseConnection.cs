@@ -60,7 +60,7 @@ namespace Draberix.Database
                 conn = new MySqlConnection(new MySqlConnectionStringBuilder
                 {
                     Server = cfg[0], Database = cfg[1], Port = uint.Parse(cfg[2] == "" ? "3306" : cfg[2]), UserID = cfg[3], Password = cfg[4],
-                    ConvertZeroDateTime = true, AllowUserVariables = true, CharacterSet = "utf8mb4"
+                    ConvertZeroDateTime = true, AllowUserVariables = true, CharacterSet = "utf8mb4", AutoEnlist = false
                 }.ConnectionString);
                 conn.Open();
                 new MySqlCommand("SET SESSION sql_mode = 'NO_BACKSLASH_ESCAPES'", conn).ExecuteNonQuery();

@@ -420,7 +420,7 @@ namespace Draberix.Solus.Service.Models
                                     + " STATUS = 2 AND CODPDV = " + fechamento.PDV
                                     + " AND " + Db.getDateTimeConcatenado("DTFECHAMENTO", "HRFECHAMENTO") + " >= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, fechamento.DTABERTURA))
                                     + " AND " + Db.getDateTimeConcatenado("DTFECHAMENTO", "HRFECHAMENTO") + " <= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, fechamento.DTFECHAMENTO))
-                                    + " GROUP BY CODCOMANDA, HRPERMANENCIA");
+                                    + " GROUP BY CODCOMANDA, HRPERMANENCIA, IDPDV");
             
 
                 if ((ds.Tables.Count > 0) && (ds.Tables[0].Rows.Count > 0))
