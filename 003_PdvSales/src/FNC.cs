@@ -219,6 +219,7 @@ namespace PdvSales
                     spw.Close();
                 }
                 DataManager.Parameters.Stv.DtManutDbPdv = DateTime.Now.Date;
+                DataManager.Parameters.Stv.Save();
             }
         }
 

@@ -56,7 +56,7 @@ namespace Draberix.Solus.EnviaCargaPDV
             scriptCompleto = null;
         }
 
-        // Alterações desde DtInicio; tudo ao abrir o STV ou com RefazAtualizacao.
+        // Alterações desde DtInicio; tudo com RefazAtualizacao ("Refazer a carga de dados" em Configurar).
         public void Processa(DateTime data)
         {
             DtUltimoEnvioDado = data;
@@ -64,7 +64,7 @@ namespace Draberix.Solus.EnviaCargaPDV
             try
             {
                 ExibeInfo?.Invoke("Gerando a carga de dados dos PDVs...");
-                script = MontaScript(OnOpen || RefazAtualizacao);
+                script = MontaScript(RefazAtualizacao);
             }
             catch (Exception ex)
             {
