@@ -73,7 +73,7 @@ namespace ClsSerializar
     [Serializable]
     public class _Observacoes
     {
-        public string Observacao { get; set; }
+        public string Observacao { get; set; } = "";
     }
 
     [Serializable]

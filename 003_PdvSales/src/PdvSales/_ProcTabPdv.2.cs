@@ -22,7 +22,7 @@ namespace PdvSales
             {
                 //Trilhas
                 StringBuilder sb = new StringBuilder();
-                sb.Append("select cf.id_pdv_venda_cf, sat.chave_acesso_canc, sat.assinatura_qrcode_canc, sat.datahora_canc, cf.coo, cf.cod_pdv as PDV, ");
+                sb.Append("select cf.id_pdv_venda_cf, sat.chave_acesso_canc, sat.assinatura_qrcode_canc, sat.datahora_canc, case when cf.treinamento = 0 and sat.ncfe > 0 then sat.ncfe else cf.coo end as coo, cf.cod_pdv as PDV, ");
                 sb.Append("cf.data_movto, cf.datahora_alteracao, cf.modelo_doc,op_a.NOME, op_a.CODOPER, cf.treinamento as tipo, processado, cancelamento_processado, cfi.justificativa_cancelamento ");
                 sb.Append("from exp_pdv_venda_cf cf ");
                 sb.Append("left join " + DataManager.BdSupervisorComplemento);
@@ -491,6 +491,7 @@ namespace PdvSales
                                         }
                                         else
                                         {
+                                            CuponsProcessados.RemoveAt(CuponsProcessados.Count - 1);
                                             EnviaNaoProcessados(arquivos[i], id_venda, codCliente, id_cad_cli_cnae);
                                             exibeErroGravaLog(new List<string>() { "[ VDA ] [ ERRO AO GRAVAR AS INFORMAÇÕES ]", "[ VDA ] [ NÃO PROCESSADO ]  " + Path.GetFileName(arquivos[i]) });
                                         }

@@ -451,8 +451,8 @@ namespace PdvSales
                 SqlAssistant oDadosFecha = new SqlAssistant(DataManager.MainDatabase, "FECHAMENTOCAIXA");
                 oDadosFecha.Clear();
                 oDadosFecha.AddField("PDV", ConvertValue.ToInt(oFec.idPDV));
-                oDadosFecha.AddField("DTFECHAMENTO", enmTypeDateField.onlyDate, ConvertValue.ToDateTime(oFec.dtFechamento));
-                oDadosFecha.AddField("DTMOVTO", enmTypeDateField.WithHour, ConvertValue.ToDateTime(oFec.dtMovto));
+                oDadosFecha.AddField("DTFECHAMENTO", enmTypeDateField.WithHour, ConvertValue.ToDateTime(oFec.dtFechamento));
+                oDadosFecha.AddField("DTMOVTO", enmTypeDateField.onlyDate, ConvertValue.ToDateTime(oFec.dtMovto));
                 oDadosFecha.AddField("VLRTOTALVENDAS", ConvertValue.ToDecimal(oFec.TotalVendas));
                 oDadosFecha.AddField("VLRTOTALSUPRIMENTO", ConvertValue.ToDecimal(oFec.TotalSuprimento));
                 oDadosFecha.AddField("VLRTOTALABERTURA", ConvertValue.ToDecimal(oFec.TotalAbertura));

@@ -173,7 +173,7 @@ namespace PdvSales
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
                 strSql.AppendLine("imp_cad_forma_pgto fp on fp.id_forma_pgto = cnfp.id_forma_pgto ");
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
-                strSql.AppendLine("imp_cad_cond_pgto cp on cp.id_cond_pgto = cnfpc.id_pdv_venda_cnf_pgto_cond ");
+                strSql.AppendLine("imp_cad_cond_pgto cp on cp.id_cond_pgto = cnfp.id_cond_pgto ");
                 strSql.Append("left join ").Append(DataManager.BdSolusComplemento);
                 strSql.AppendLine("CDADMINISTRADORAS a_a on a_a.CODADMINISTRADORA = a.id_administradora ");
 

@@ -91,7 +91,7 @@ namespace PdvSales
         private bool RetrocedeVendaProcessada(int idVenda)
         {
             bool bltoReturn = false;
-            bltoReturn = DataManager.dbSupervisorPdv.ToModify("update exp_pdv_venda_cf set processado = 0, cancelamento_pocessado = 0  where id_pdv_venda_cf = " + idVenda);
+            bltoReturn = DataManager.dbSupervisorPdv.ToModify("update exp_pdv_venda_cf set processado = 0, cancelamento_processado = 0  where id_pdv_venda_cf = " + idVenda);
             return bltoReturn;
         }
 
@@ -364,7 +364,7 @@ namespace PdvSales
                     fech.TotalTroco = ConvertType.ToDecimal(dr["vlr_troco"]);
                     fech.TotalTrocoRecarga = ConvertType.ToDecimal(dr["vlr_troco_recarga"]);
 
-                    decimal vlrVdaTotal = ConvertType.ToDecimal(dr["vlr_total_venda"]);
+                    decimal vlrVdaTotal = fech.TotalVendas = ConvertType.ToDecimal(dr["vlr_total_venda"]);
 
                     //---------------------FECHAMENTO DE FORMAS DE PGTO---------------------
 

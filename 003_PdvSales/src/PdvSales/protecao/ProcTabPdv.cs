@@ -112,7 +112,7 @@ namespace PdvSales
 
                     if (idPdv.HasValue || idFinanceiro.HasValue)
                     {
-                        Gerar_INF(fileName.Substring(0, fileName.Length - 3) + "inf", idPdv, CodCli, idFinanceiro);
+                        Gerar_INF(DataManager.Parameters.Stv.PastaServer + "\\NaoProcessados\\" + Path.GetFileNameWithoutExtension(fileName) + ".inf", idPdv, CodCli, idFinanceiro);
                     }
                 }
             }
@@ -274,7 +274,7 @@ namespace PdvSales
             {
                 if (vda.InfoVenda.Id_Externo != 0)
                 {
-                    string SQLSelect = " SELECT * FROM VDAPDV WHERE ID_EXTERNO = " + vda.InfoVenda.Id_Externo.ToString() + " and DTMOVTO = '" + vda.InfoCaixa.DtMovto.ToString() + "' and TIPO = 0";
+                    string SQLSelect = " SELECT * FROM VDAPDV WHERE ID_EXTERNO = " + vda.InfoVenda.Id_Externo.ToString() + " and DTMOVTO = '" + vda.InfoCaixa.DtMovto.ToString("yyyy-MM-dd") + "' and TIPO = 0";
 
                     DataSet dsResult = DataManager.MainDatabase.AsDataset(SQLSelect);
                     if (dsResult.Tables.Count > 0)
