@@ -35,7 +35,7 @@ namespace Draberix.Database
         private MySqlConnection conn;
         private readonly object trava = new object();
 
-        public enmDatabaseStatus Status { get; private set; }
+        public enmDatabaseStatus Status { get { return conn != null && conn.State == ConnectionState.Open ? enmDatabaseStatus.Connected : enmDatabaseStatus.Disconnected; } }
         public string ServerName { get; private set; }
         public string Database { get; private set; }
         public string[] ConnectionParams { get; private set; }
@@ -64,12 +64,10 @@ namespace Draberix.Database
                 }.ConnectionString);
                 conn.Open();
                 new MySqlCommand("SET SESSION sql_mode = 'NO_BACKSLASH_ESCAPES'", conn).ExecuteNonQuery();
-                Status = enmDatabaseStatus.Connected;
             }
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                Status = enmDatabaseStatus.Disconnected;
             }
         }
 
@@ -204,7 +202,6 @@ namespace Draberix.Database
         public void Dispose()
         {
             if (conn != null) conn.Dispose();
-            Status = enmDatabaseStatus.Disconnected;
         }
 
         // T-SQL -> MariaDB: isnull(a,b), select top N, banco..tabela e lotes de vários SELECTs sem ';'.

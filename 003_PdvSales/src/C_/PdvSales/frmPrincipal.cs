@@ -797,7 +797,6 @@ namespace PdvSales
                 {
 
                     lstPdvOff.Items.Clear();
-                    ShowInTaskbar = false;
                     Visible = false;
                 }
             }
