@@ -35,7 +35,10 @@ namespace Draberix.Database
         private MySqlConnection conn;
         private readonly object trava = new object();
 
-        public enmDatabaseStatus Status { get { return conn != null && conn.State == ConnectionState.Open ? enmDatabaseStatus.Connected : enmDatabaseStatus.Disconnected; } }
+        public enmDatabaseStatus Status
+        {
+            get { lock (trava) return conn != null && conn.State == ConnectionState.Open && conn.Ping() ? enmDatabaseStatus.Connected : enmDatabaseStatus.Disconnected; }
+        }
         public string ServerName { get; private set; }
         public string Database { get; private set; }
         public string[] ConnectionParams { get; private set; }
