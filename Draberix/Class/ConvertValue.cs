@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Globalization;
+using Draberix.Framework.Core;
 
 namespace Draberix.Class
 {
@@ -26,12 +27,7 @@ namespace Draberix.Class
 
         public static decimal ToDecimal(string column, int row, DataSet ds) { return ToDecimal(Valor(column, row, ds)); }
         public static decimal ToDecimal(string column, DataSet ds) { return ToDecimal(Valor(column, 0, ds)); }
-        public static decimal ToDecimal(object value)
-        {
-            if (Vazio(value)) return 0;
-            if (value is bool) return (bool)value ? 1 : 0;
-            return Convert.ToDecimal(value is string ? ((string)value).Replace(",", ".") : value, CultureInfo.InvariantCulture);
-        }
+        public static decimal ToDecimal(object value) { return ConvertType.ToDecimal(value); }
         public static decimal ToDecimal(decimal value, enmCalcType calc, int decimals) { return Math.Round(value, decimals, MidpointRounding.AwayFromZero); }
 
         public static DateTime ToDateTime(string column, int row, DataSet ds) { return ToDateTime(Valor(column, row, ds)); }
@@ -51,11 +47,6 @@ namespace Draberix.Class
         public static bool ToBool(string column, int row, DataSet ds) { return ToBool(Valor(column, row, ds)); }
         public static bool ToBool(string column, DataSet ds) { return ToBool(Valor(column, 0, ds)); }
         public static bool ToBool(string value) { return ToBool((object)value); }
-        private static bool ToBool(object value)
-        {
-            if (value is bool) return (bool)value;
-            string s = ToString(value).Trim().ToUpper();
-            return s == "S" || s == "1" || s == "TRUE";
-        }
+        private static bool ToBool(object value) { return ConvertType.ToBool(value); }
     }
 }

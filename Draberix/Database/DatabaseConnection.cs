@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using Draberix.Framework.Core;
 using MySqlConnector;
 
 namespace Draberix.Database
@@ -25,7 +25,7 @@ namespace Draberix.Database
         public int ToInt() { return Value == null ? 0 : Convert.ToInt32(Value, CultureInfo.InvariantCulture); }
         public decimal ToDecimal() { return Value == null ? 0 : Convert.ToDecimal(Value, CultureInfo.InvariantCulture); }
         public DateTime ToDateTime() { return Value == null ? DateTime.MinValue : Convert.ToDateTime(Value, CultureInfo.InvariantCulture); }
-        public bool ToBool() { return Value is bool ? (bool)Value : new[] { "S", "1", "TRUE" }.Contains(ToString().ToUpper()); }
+        public bool ToBool() { return ConvertType.ToBool(Value); }
         public override string ToString() { return Value == null ? "" : Convert.ToString(Value, CultureInfo.InvariantCulture); }
     }
 
