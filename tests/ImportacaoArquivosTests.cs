@@ -113,6 +113,7 @@ namespace Testes
         public void VendasGravamItensPagamentosFinanceiroObservacaoPedidoEBaixamEstoqueComComposicao()
         {
             var pedido = Venda(102, Item(Combo, 2, 10), Item(Refri, 1, 5));
+            pedido.ItensCupom[1].CodComanda = 12; pedido.ItensCupom[1].CodPedido = 55; pedido.ItensCupom[1].Flags.CartaoPromocao = true;
             pedido.InfoVenda.CodPedidos.Add(new Pedido { CodPedido = 55 });
             pedido.FormasList.Add(new _FormaPGTO { CodForma = 2, ValorForma = 25 });
             pedido.FinancList.Add(new _Financeiro { CodFormaPgto = 2, VlrTit = 25, DtVenc = Dia, Banco = 1, NrCheque = "000123" });
@@ -125,6 +126,7 @@ namespace Testes
             Assert.Contains(Functions2.listaProcessos, l => l.EndsWith("[ VDA ] [ PROCESSADO ]  pdv1_102.vda"));
             Assert.Equal("101:1:2024-03-15 10:41:16.5000|102:0:2024-03-15 10:42:25.0000", Linhas("SELECT COO, CODCLI, DHEMISSAO, VLRTOTAL FROM VDAPDV ORDER BY COO"));
             Assert.Equal("7891000000014:1:2.5000:060|7891000000021:1:3.0000:000", Linhas("SELECT CODBARRA, CODGENERO, PRECOCUSTO, CSTICMS FROM VDAPDVITEM I JOIN VDAPDV V USING (IDVDAPDV) WHERE COO = 101 ORDER BY 1"));
+            Assert.Equal("7891000000014:55:12:S|7891000000038:0:0:N", Linhas("SELECT CODBARRA, COD_PEDIDO, COD_COMANDA, CARTAO_PROMOCAO FROM VDAPDVITEM I JOIN VDAPDV V USING (IDVDAPDV) WHERE COO = 102 ORDER BY 1"));
             Assert.Equal("101:1:10.0000|101:4:6.5000|102:2:25.0000", Linhas("SELECT COO, CODFORMA, VLRFORMAPGTO FROM VDAFORMAPGTO JOIN VDAPDV USING (IDVDAPDV) ORDER BY 1, 2"));
             Assert.Equal("101:1:AB:6.5000|102:0:BT:25.0000", Linhas("SELECT COO, L.CODCLI, STATUS, VLRTITULO FROM LANC_FIN L JOIN VDAPDV V ON V.IDVDAPDV = L.IDREF AND IDLANCTELAS = 'C' ORDER BY 1"));
             Assert.Equal("186.5000", Linhas("SELECT SALDO FROM CDCLIENTES WHERE CODCLI = 1"));

@@ -105,7 +105,6 @@ namespace Draberix.Solus
             ICMS.Percent = source.ICMS.Percent;
             IPI.Percent = source.IPI.Percent;
             Flags.Servico = source.Flags.Servico;
-            Flags.CartaoPromocao = source.Flags.CartaoPromocao;
             Qtde = source.Qtde;
             Custo = source.Custo;
             VlrTotal = source.VlrTotal;
@@ -141,11 +140,8 @@ namespace Draberix.Solus
             CodSubGrupo = source.CodSubGrupo;
             SitTrib = source.SitTrib;
             Origem = source.Origem;
-            CodPedido = source.CodPedido;
-            CodComanda = source.CodComanda;
             Cest = source.Cest;
             Pontos = source.Pontos;
-            JustificativaCancelamento = source.JustificativaCancelamento;
         }
     }
 }
