@@ -936,6 +936,7 @@ namespace PdvSales
                     }
                 }
             }
+            if (!e.Cancel && !Functions2.Reiniciar) Environment.Exit(0); // sob o mono o Application.Run não volta quando se fecha dentro do DoEvents do Tempo
         }
 
         #endregion
