@@ -128,7 +128,10 @@ namespace Testes
         public void ConsolidaTabelasRelacionadasTicketsMediosEPermanenciaDasMesasPagasNoPeriodo()
         {
             int id = Fechamento(1);
-            DataSet ds = new blFechamentoCaixa(new InternalSolusService { Db = db, Dbu = new dbUtils(db) }).ConsolidarDadosById(id);
+            db.ToModify("INSERT INTO FORMASFECHAMENTOCAIXA (IDFECHAMENTO, VLRFORMA, DESCRICAO) VALUES (" + id + ", 31, 'DINHEIRO');" +
+                "INSERT INTO ITEMFECHAMENTOCAIXA (IDFECHAMENTO, TIPOFECHAMENTO, IDREF, QTDEVENDIDO) VALUES (" + id + ", 'P', 1, 2)");
+            var bl = new blFechamentoCaixa(new InternalSolusService { Db = db, Dbu = new dbUtils(db) });
+            DataSet ds = bl.ConsolidarDadosById(id);
             DataRow c = ds.Tables["pdv_fechamento_comanda"].Rows[0];
 
             Assert.Equal(ds.Tables.Cast<DataTable>().Skip(1).Select(t => t.TableName), ds.Relations.Cast<DataRelation>().Select(r => r.ChildTable.TableName));
@@ -139,6 +142,11 @@ namespace Testes
             Assert.Equal(15m, c["vlr_ticket_medio_clientes"]);
             Assert.Equal("02:30:00", c["tempo_total_permanencia_mesas"]);
             Assert.Equal("00:50:00", c["tempo_medio_permanencia_mesas"]);
+            // As diferenças do fechamento por forma e por item, como lista e no pacote.
+            Assert.Equal(db.SQL("SELECT IDFORMAFECHAMENTOCAIXA FROM FORMASFECHAMENTOCAIXA").ToInt(), bl.dadosFechamento.GetListStructDiferencaFormasByFechamento(id).Single().IDFORMAFECHAMENTOCAIXA);
+            Assert.Equal(db.SQL("SELECT IDITEMFECHAMENTO FROM ITEMFECHAMENTOCAIXA").ToInt(), bl.dadosFechamento.GetListStructDiferencaProdutosByFechamento(id).Single().IDITEMFECHAMENTO);
+            Assert.Single(ds.Tables["pdv_fechamento_diferenca_forma"].Rows);
+            Assert.Single(ds.Tables["pdv_fechamento_diferenca_item"].Rows);
         }
 
         [Fact]

@@ -40,6 +40,7 @@ namespace BaixaLancamentos
         {
             // CodCli = 0 ==> retorna lista vazia.
             // CodCli <> 0 ==> retorna os títulos para baixa do cliente.
+            // Falha ao ler os títulos ==> retorna null.
             try
             {
                 if (CodCli != 0)
@@ -74,9 +75,9 @@ namespace BaixaLancamentos
             }
             catch
             {
-                return new List<Titulo>();
+                return null;
             }
-            return new List<Titulo>();
+            return null;
         }
 
         public bool Baixar(List<Titulo> aTitulos)

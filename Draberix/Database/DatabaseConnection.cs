@@ -207,11 +207,11 @@ namespace Draberix.Database
             if (conn != null) conn.Dispose();
         }
 
-        // T-SQL -> MariaDB: isnull(a,b), select top N, banco..tabela e lotes de vários SELECTs sem ';'.
+        // T-SQL -> MariaDB (fora dos literais): isnull(a,b), select top N, banco..tabela e lotes de vários SELECTs sem ';'.
         public static List<string> Traduzir(string sql)
         {
-            sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"(\w)\.\.\s*(\w)", "$1.$2");
+            sql = Regex.Replace(sql, @"'(?:[^']|'')*'|\bisnull\s*\(", m => m.Value[0] == '\'' ? m.Value : "ifnull(", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"'(?:[^']|'')*'|(\w)\.\.\s*(\w)", m => m.Value[0] == '\'' ? m.Value : m.Groups[1].Value + "." + m.Groups[2].Value);
             List<string> comandos = new List<string>();
             StringBuilder atual = new StringBuilder();
             int nivel = 0;

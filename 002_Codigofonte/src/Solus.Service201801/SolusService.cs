@@ -13,9 +13,11 @@ namespace Draberix.Solus.Service {
         public SolusService() {
             try {
                 this.RegistrarLogEvents();
-                if (SolusServiceAppSession.ThreadInterna == null) {
-                    SolusServiceAppSession.ThreadInterna = new Thread(new ThreadStart(SolusServiceAppSession.ProcessarListasServices));
-                    SolusServiceAppSession.ThreadInterna.Start();
+                lock (SolusServiceAppSession.FilaProcessos) {
+                    if (SolusServiceAppSession.ThreadInterna == null) {
+                        SolusServiceAppSession.ThreadInterna = new Thread(new ThreadStart(SolusServiceAppSession.ProcessarListasServices));
+                        SolusServiceAppSession.ThreadInterna.Start();
+                    }
                 }
             }
             catch (Exception ex) {

@@ -22,7 +22,7 @@ namespace Draberix.Framework.Core
             if (valor is bool) return (bool)valor ? 1 : 0;
             decimal d;
             if (valor is string)
-                return decimal.TryParse(s.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? d : 0;
+                return decimal.TryParse(s.Contains(",") ? s.Replace(".", "").Replace(",", ".") : s, NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? d : 0;
             try { return Convert.ToDecimal(valor, CultureInfo.InvariantCulture); }
             catch { return 0; }
         }

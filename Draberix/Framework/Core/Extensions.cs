@@ -22,7 +22,7 @@ namespace System
 
         public static decimal ToDecimal(this decimal valor, int casas, RoundingRule regra)
         {
-            return Math.Round(valor, casas, MidpointRounding.AwayFromZero);
+            return Math.Round(valor, casas, regra == RoundingRule.Arithmetic ? MidpointRounding.AwayFromZero : MidpointRounding.ToEven);
         }
 
         public static T ConvertTo<T>(this object valor)

@@ -139,6 +139,7 @@ namespace Draberix.Solus.Service.Controle
             catch (Exception ex) 
             {
                 Log.WriteEntry(ex.Message, EventLogEntryType.Error);
+                dtsResult = new DataSet();
             }
             return dtsResult;
         }

@@ -20,16 +20,19 @@ namespace Draberix.Solus.Service.Controllers
                     if (FilaProcessos != null )
                         while (FilaProcessos.Count > 0)
                         {
+                            InternalSolusService service = null;
                             try
                             {
-                                var service = new InternalSolusService();
+                                service = new InternalSolusService();
                                 service.ExecutarComandoGeral(FilaProcessos.Dequeue());
-                                service.Dispose();
-                                service = null;
                             }
                             catch (Exception ex)
                             {
                                 Log.WriteEntry(ex.Message, EventLogEntryType.Error);
+                            }
+                            finally
+                            {
+                                if (service != null) service.Dispose();
                             }
                         }
                     ThreadInterna.Join(30000);

@@ -73,7 +73,7 @@ namespace Draberix.Solus.Service.Models
         {
             return (Db.AsDataset(" SELECT F.IDFECHAMENTO, F.PDV, F.DTFECHAMENTO, F.VLRTOTALVENDAS, F.VLRTOTALSUPRIMENTO, F.VLRTOTALABERTURA, "
                                     + " F.VLRTOTALSANGRIA, F.VLRTOTALCONTRAVALE, F.VLRTOTALDESCONTO, F.VLRTOTALACRESCIMO, F.VLRTOTALCANCELADOS, "
-                                    + " F.NRCANCELAMENTOS, F.VLRINFORMADO, F.CODOPER AS NOMEOPER, C.NOME, F.STATUS, F.DTMOVTO "
+                                    + " F.NRCANCELAMENTOS, F.VLRINFORMADO, F.CODOPER, C.NOME AS NOMEOPER, F.STATUS, F.DTMOVTO "
                                     + " FROM FECHAMENTOCAIXA F "
                                     + " INNER JOIN CDOPERADORES O ON "
                                     + " F.CODOPER = O.CODOPER "
@@ -85,13 +85,13 @@ namespace Draberix.Solus.Service.Models
 
         public DataSet GetDiferencaFormasPagtoById(int idFechamento)
         {
-            return (Db.AsDataset(" SELECT IDFECHAMENTO, VLRFORMA, DESCRICAO, "
+            return (Db.AsDataset(" SELECT IDFECHAMENTO, IDFORMAFECHAMENTOCAIXA, VLRFORMA, DESCRICAO, "
                             + " IDCONDFORMA, VLRINFORMADO, VLRSANGRIAFORMA, VLRSUPRIMENTOFORMA FROM FORMASFECHAMENTOCAIXA WHERE IDFECHAMENTO = " + idFechamento.ToString()));
         }
 
         public DataSet GetDiferencaProdutosById(int idFechamento)
         {
-            String select = " SELECT F.IDFECHAMENTO, F.TIPOFECHAMENTO, F.IDREF, " +
+            String select = " SELECT F.IDFECHAMENTO, F.IDITEMFECHAMENTO, F.TIPOFECHAMENTO, F.IDREF, " +
                             " DESCRICAO, F.QTDEVENDIDO, F.QTDEINFORMADO " +
                             " FROM ITEMFECHAMENTOCAIXA F";
             DataSet result = Db.AsDataset(select +
