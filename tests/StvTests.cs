@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Draberix.Database;
 using Draberix.Solus;
@@ -45,6 +46,11 @@ namespace Testes
             return (T)f.Controls.Find(nome, true).Single();
         }
 
+        private static T Privado<T>(Form f, string nome)
+        {
+            return (T)f.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        }
+
         [Fact]
         public void ConexaoCriaCfgStvUmaVezECarregaOsParametros()
         {
@@ -67,6 +73,44 @@ namespace Testes
             Assert.True(Conectar("C", "127.0.0.1", Nome, DatabaseConnection.Config("Porta")));
             Assert.Equal(Nome, DataManager.MainDatabase.Database);
             Assert.Equal(1, db.SQL("SELECT COUNT(*) FROM CFG_STV").ToInt());
+
+            // parâmetros que não carregam não dão a conexão por feita
+            Assert.True(db.ToModify("DROP TABLE PARAM_FINANCEIRO"));
+            Assert.False(Conectar());
+        }
+
+        [Fact]
+        public void JanelaSegueNoCicloSemNaoProcessadosEVoltaDaBandejaAposFalha()
+        {
+            if (Directory.Exists(pasta)) Directory.Delete(pasta, true);
+            Directory.CreateDirectory(pasta);
+            Assert.True(Conectar() && db.ToModify("UPDATE CFG_STV SET PASTA_SERVER = '" + pasta + "'"));
+            DataManager.Parameters.Stv.Open();
+            DataManager.dbSupervisorPdv = null;
+            using (frmPrincipal f = new frmPrincipal(false))
+            {
+                Functions2.Principal = f;
+                f.Show();
+                Campo<ListBox>(f, "lstErros").Items.Add("erro de um ciclo anterior");
+                Timer tmr = Privado<Timer>(f, "tmrSTV");
+                bool passou = false;
+                tmr.Tick += delegate { passou = true; };
+                f.Menu.MenuItems[0].PerformClick();
+                for (DateTime fim = DateTime.Now.AddSeconds(60); !passou && DateTime.Now < fim; ) Application.DoEvents();
+
+                // sem pasta NaoProcessados o ciclo termina e o próximo fica agendado
+                Assert.True(passou && tmr.Enabled);
+                Assert.Empty(Campo<ListBox>(f, "lstErros").Items);
+
+                // escondida na bandeja (o que o Resize faz ao minimizar), após uma transferência que falhou o Restaurar ainda a mostra
+                f.WindowState = FormWindowState.Minimized;
+                f.Visible = false;
+                f.Parar = true;
+                DataManager.MainDatabase = null;
+                Privado<MenuItem>(f, "mnRestaurar").PerformClick();
+                Assert.True(f.Visible);
+                Assert.Equal(FormWindowState.Normal, f.WindowState);
+            }
         }
 
         [Fact]

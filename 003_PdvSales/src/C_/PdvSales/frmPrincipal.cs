@@ -738,12 +738,9 @@ namespace PdvSales
         {
             try
             {
-                if (DataManager.MainDatabase != null)
-                {
-                    Visible = false;
-                    Visible = true;
-                    WindowState = FormWindowState.Normal;
-                }
+                Visible = false;
+                Visible = true;
+                WindowState = FormWindowState.Normal;
             }
             catch
             {
@@ -834,7 +831,7 @@ namespace PdvSales
                     {
                         if (this.lstErros.Items.Count > 0)
                         {
-                            string[] files = Directory.GetFiles(DataManager.Parameters.Stv.PastaServer + @"\NaoProcessados");
+                            string[] files = Directory.Exists(DataManager.Parameters.Stv.PastaServer + @"\NaoProcessados") ? Directory.GetFiles(DataManager.Parameters.Stv.PastaServer + @"\NaoProcessados") : new string[0];
                             this.lblNaoProcessado.Text = files.Length.ToString() + " Arquivos não processados";
                             this.lblNaoProcessado.ForeColor = Color.Red;
                             if (files.Length > 0)
@@ -907,6 +904,7 @@ namespace PdvSales
             catch (Exception a)
             {
                 Functions2.Log.logEv.Save("Erro de execução.", a);
+                tmrSTV.Enabled = true;
             }
         }
 
