@@ -151,6 +151,8 @@ namespace PdvSales
                     catch (Exception ex)
                     {
                         Functions2.Log.ExibeErro(ex.Message);
+                        MainDatabase = null;
+                        return false;
                     }
                 }
 
