@@ -12,13 +12,14 @@ namespace PdvSales
         /// </summary>
         public static void EnviarComandoServico(string[] paramsDatabase, String cnpjEmpresa, ComandoServico comando, int id)
         {
+            ChannelFactory<ISolusService> factory = null;
             try
             {
                 if (DataManager.Parameters.Geral.UsaSolusService)
                 {
 
-                    var factory = new ChannelFactory<ISolusService>(new NetTcpBinding(), DataManager.Parameters.Geral.EnderecoHostServico);
-                    factory.Open(new TimeSpan(10000));
+                    factory = new ChannelFactory<ISolusService>(new NetTcpBinding(), DataManager.Parameters.Geral.EnderecoHostServico);
+                    factory.Open(new TimeSpan(0, 0, 10));
                     ServicoSolus = factory.CreateChannel();
 
                     ServicoSolus.ExecutarComando(paramsDatabase, cnpjEmpresa, comando, id);
@@ -28,6 +29,7 @@ namespace PdvSales
             }
             catch (Exception ex)
             {
+                if (factory != null) factory.Abort();
                 Log.ExibeErro(ex.Message);
             }
         }
