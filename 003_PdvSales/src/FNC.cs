@@ -325,8 +325,9 @@ namespace PdvSales
 
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                Log.ExibeErro(ex, "Não foi possível concluir o processo de transferência");
                 return false;
             }
         }
