@@ -873,11 +873,8 @@ namespace PdvSales
                 #region Listas
                 try
                 {
-                    if (this.Parar == false)
-                    {
-                        lstErros.Items.Clear();
-                        lstProcessos.Items.Clear();
-                    }
+                    lstErros.Items.Clear();
+                    lstProcessos.Items.Clear();
                 }
                 catch (Exception)
                 {
