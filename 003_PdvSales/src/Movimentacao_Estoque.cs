@@ -29,16 +29,13 @@ namespace PdvSales
                     DataSet dsComp = DataManager.MainDatabase.AsDataset(sqlsel);
                     if (dsComp != null && dsComp.Tables.Count > 0 && dsComp.Tables[0].Rows.Count > 0)
                     {
-                        for (int i = 0; i < aQtde; i++)
+                        for (int ci = 0; ci <= dsComp.Tables[0].Rows.Count - 1; ci++)
                         {
-                            for (int ci = 0; ci <= dsComp.Tables[0].Rows.Count - 1; ci++)
-                            {
-                                AlteradorEstoque.CodigoUsuario = codUser;
-                                AlteradorEstoque.LoginUsuario = nomeUser;
+                            AlteradorEstoque.CodigoUsuario = codUser;
+                            AlteradorEstoque.LoginUsuario = nomeUser;
 
-                                alterar_Estoque(ConvertValue.ToString("CODBARRA_PROD", ci, dsComp), ConvertValue.ToDecimal("QTDE", ci, dsComp), aObs, aTipoMovimentacao
-                                    , codUser, nomeUser, dataMovimento);
-                            }
+                            alterar_Estoque(ConvertValue.ToString("CODBARRA_PROD", ci, dsComp), ConvertValue.ToDecimal("QTDE", ci, dsComp) * aQtde, aObs, aTipoMovimentacao
+                                , codUser, nomeUser, dataMovimento);
                         }
                     }
                     else
