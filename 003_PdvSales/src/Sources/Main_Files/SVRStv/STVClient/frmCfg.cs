@@ -54,8 +54,7 @@ namespace PdvSales
 
         string RetornaCaminho()
         {
-            FolderBrowserDialog dialog = new FolderBrowserDialog();
-
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog())
             if (dialog.ShowDialog() == DialogResult.OK)
             {
                 string caminho = dialog.SelectedPath;
