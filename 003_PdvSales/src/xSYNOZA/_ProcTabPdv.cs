@@ -411,7 +411,8 @@ namespace PdvSales
 
                         if (f2.Count() > 0)
                         {
-                            dt = f2.CopyToDataTable();
+                            if (f1.Count() > 0) foreach (DataRow drT in f2) dt.ImportRow(drT);
+                            else dt = f2.CopyToDataTable();
                         }
 
                         foreach (DataRow drTipo in dt.Rows)
