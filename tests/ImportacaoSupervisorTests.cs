@@ -213,6 +213,18 @@ namespace Testes
         }
 
         [Fact]
+        public void AdministradoraSemRedeTefViraOutrosEVencimentoSemDiaDoClienteFicaODoTitulo()
+        {
+            // a administradora 1 pega o vencimento do cliente, que não tem dia; a rede TEF 9 da venda 2 não está em cad_tef_rede.
+            Assert.True(main.ToModify("INSERT INTO CDADMINISTRADORAS (CODADMINISTRADORA, NOME, CODFORMAPGTO, PEGAVENC_CLI, ESCRITURA_EFD_ICMS) VALUES (1, 'VISA CREDITO', 3, 'S', 'S'), (2, 'OUTROS', 3, 'N', 'N')"), main.LastError);
+            Ciclo(Vendas.Replace("#", "0") + Recarga + "UPDATE exp_pdv_venda_cf_pgto SET tef_rede = 9, tef_tipo_pgto = 'C' WHERE id_pdv_venda_cf = 2; UPDATE exp_lanc_fin_titulo SET id_administradora = 1;" +
+                "INSERT INTO exp_lanc_fin_titulo (cod_status, tipo_pgto, vlr_titulo, vlr_sem_tx_adm, id_forma_pgto, id_administradora) VALUES ('AB', 'C', 20, 20, 3, 1);" +
+                "UPDATE exp_pdv_venda_cnf_pgto_cond SET id_lanc_fin_titulo = 2; UPDATE imp_cad_cliente SET dia_vcto_fat_card = 0");
+            Assert.Equal("N", L(main, "SELECT ESCRITURA_EFD_ICMS FROM VDAFORMAPGTO F JOIN VDAPDV V ON V.IDVDAPDV = F.IDVDAPDV WHERE ID_EXTERNO = 2 AND CODMOVIMENTO = 100"));
+            Assert.Equal("2 2024-04-15 00:00:00 | 3 2024-03-15 00:00:00", L(main, "SELECT CODFORMA, CAST(DTVENC AS CHAR) FROM LANC_FIN WHERE IDREF IS NOT NULL ORDER BY CODFORMA"));
+        }
+
+        [Fact]
         public void ReducaoZEntraNoMapaResumoComTotalizadores()
         {
             Ciclo(Reducao);

@@ -631,9 +631,10 @@ namespace PdvSales
                                         string _mes = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                         string _ano = ano.ToString();
 
-                                        if (diavctofatcard >= diaatual)
+                                        if (diavctofatcard == 0) dtvenc_calculado = ConvertType.ToString(drFin["DTVENCIMENTO"]);
+                                        else if (diavctofatcard >= diaatual)
                                         {
-                                            dtvenc_calculado = diavctofatcard.ToString() + "/" + _mes + "/" + _ano;
+                                            dtvenc_calculado = System.Math.Min(diavctofatcard, System.DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
                                         }
                                         else
                                         {
@@ -642,7 +643,7 @@ namespace PdvSales
                                             _mes = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                             _ano = ano.ToString();
 
-                                            dtvenc_calculado = diavctofatcard.ToString() + "/" + _mes + "/" + _ano;
+                                            dtvenc_calculado = System.Math.Min(diavctofatcard, System.DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
                                         }
                                     }
                                     else

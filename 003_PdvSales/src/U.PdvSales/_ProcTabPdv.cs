@@ -361,9 +361,10 @@ namespace PdvSales
                                     string meses = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                     string anos = ano.ToString();
 
-                                    if (diaFechamentoFatura >= dia)
+                                    if (diaFechamentoFatura == 0) dtVenc = ConvertType.ToString(rowFinanc["DTVENCIMENTO"]);
+                                    else if (diaFechamentoFatura >= dia)
                                     {
-                                        dtVenc = diaFechamentoFatura + "/" + meses + "/" + anos;
+                                        dtVenc = Math.Min(diaFechamentoFatura, DateTime.DaysInMonth(ano, mes)) + "/" + meses + "/" + anos;
                                     }
                                     else
                                     {
@@ -371,7 +372,7 @@ namespace PdvSales
                                         ano = mes == 1 ? ano + 1 : ano;
                                         meses = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                         anos = ano.ToString();
-                                        dtVenc = diaFechamentoFatura + "/" + meses + "/" + anos;
+                                        dtVenc = Math.Min(diaFechamentoFatura, DateTime.DaysInMonth(ano, mes)) + "/" + meses + "/" + anos;
                                     }
 
                                 }

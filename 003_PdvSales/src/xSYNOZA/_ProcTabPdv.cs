@@ -149,7 +149,7 @@ namespace PdvSales
                     {
                         listaAdministradora = ValidaNomeAdm(administradoras, tipoAux);
                     }
-                    else
+                    else if (nomeAdministradora != "")
                     {
                         //Valida Redeparceiras...
                         listaAdministradora = administradoras.Select().Where(f => f.Field<String>("NOME").Replace(" ", "").ToAlphaString().ToLower().Contains(nomeAdministradora)).ToList();

@@ -501,9 +501,10 @@ namespace PdvSales
                                             string diaAtual = dia.ToString().Length > 1 ? dia.ToString() : "0" + dia.ToString();
                                             string mesAtual = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                             string anoAtual = ano.ToString();
-                                            if (dtVctoCli >= dia)
+                                            if (dtVctoCli == 0) dtVenclnk = ConvertType.ToString(row_financ["DTVENCIMENTO"]);
+                                            else if (dtVctoCli >= dia)
                                             {
-                                                dtVenclnk = dtVctoCli.ToString() + "/" + mesAtual + "/" + anoAtual;
+                                                dtVenclnk = Math.Min(dtVctoCli, DateTime.DaysInMonth(ano, mes)).ToString() + "/" + mesAtual + "/" + anoAtual;
                                             }
                                             else
                                             {
@@ -511,7 +512,7 @@ namespace PdvSales
                                                 ano = (mes == 1 ? ano + 1 : ano);
                                                 mesAtual = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                                 anoAtual = ano.ToString();
-                                                dtVenclnk = dtVctoCli.ToString() + "/" + mesAtual + "/" + anoAtual;
+                                                dtVenclnk = Math.Min(dtVctoCli, DateTime.DaysInMonth(ano, mes)).ToString() + "/" + mesAtual + "/" + anoAtual;
                                             }
                                         }
                                         else
