@@ -16,6 +16,7 @@ namespace PdvSales
           private bool ProcessaVenda()
         {
             bool retorno = true;
+            bool vendasGravadas = true;
 
             try
             {
@@ -257,6 +258,7 @@ namespace PdvSales
 
                 foreach (DataRow drVda in dsVdaPDV.Tables["vendas"].Rows)
                 {
+                    vendasGravadas &= retorno;
                     retorno = true;
                     int _CodPDV = 0;
                     int _CodPDV2 = 0;
@@ -763,7 +765,7 @@ namespace PdvSales
                 Functions2.Log.ExibeErro(ex, "Erro na recuperação dos dados de venda.");
                 return false;
             }
-            return retorno;
+            return retorno && vendasGravadas;
         }
 
     }

@@ -479,6 +479,7 @@ namespace PdvSales
                                 Functions2.PreenchelstProcessos("S[ Fechamento ] [ PROCESSADO ] " + idVda);
                             }
                         }
+                        else this.DeletaVendaNaoProcessada(idVda);
                     }
 
                 }

@@ -563,6 +563,7 @@ namespace PdvSales
                                     Functions2.PreenchelstProcessos("S[ Venda ] [ PROCESSADA ] " + idVenda.ToString());
                                 }
                             }
+                            else retorno = false;
                         }
                     }
                     
