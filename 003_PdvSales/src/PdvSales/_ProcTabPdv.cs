@@ -16,6 +16,7 @@ namespace PdvSales
           private bool ProcessaVenda()
         {
             bool retorno = true;
+            bool vendasGravadas = true;
 
             try
             {
@@ -257,6 +258,7 @@ namespace PdvSales
 
                 foreach (DataRow drVda in dsVdaPDV.Tables["vendas"].Rows)
                 {
+                    vendasGravadas &= retorno;
                     retorno = true;
                     int _CodPDV = 0;
                     int _CodPDV2 = 0;
@@ -631,9 +633,10 @@ namespace PdvSales
                                         string _mes = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                         string _ano = ano.ToString();
 
-                                        if (diavctofatcard >= diaatual)
+                                        if (diavctofatcard == 0) dtvenc_calculado = ConvertType.ToString(drFin["DTVENCIMENTO"]);
+                                        else if (diavctofatcard >= diaatual)
                                         {
-                                            dtvenc_calculado = diavctofatcard.ToString() + "/" + _mes + "/" + _ano;
+                                            dtvenc_calculado = System.Math.Min(diavctofatcard, System.DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
                                         }
                                         else
                                         {
@@ -642,7 +645,7 @@ namespace PdvSales
                                             _mes = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                             _ano = ano.ToString();
 
-                                            dtvenc_calculado = diavctofatcard.ToString() + "/" + _mes + "/" + _ano;
+                                            dtvenc_calculado = System.Math.Min(diavctofatcard, System.DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
                                         }
                                     }
                                     else
@@ -762,7 +765,7 @@ namespace PdvSales
                 Functions2.Log.ExibeErro(ex, "Erro na recuperação dos dados de venda.");
                 return false;
             }
-            return retorno;
+            return retorno && vendasGravadas;
         }
 
     }

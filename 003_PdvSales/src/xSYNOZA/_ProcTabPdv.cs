@@ -149,7 +149,7 @@ namespace PdvSales
                     {
                         listaAdministradora = ValidaNomeAdm(administradoras, tipoAux);
                     }
-                    else
+                    else if (nomeAdministradora != "")
                     {
                         //Valida Redeparceiras...
                         listaAdministradora = administradoras.Select().Where(f => f.Field<String>("NOME").Replace(" ", "").ToAlphaString().ToLower().Contains(nomeAdministradora)).ToList();
@@ -411,7 +411,8 @@ namespace PdvSales
 
                         if (f2.Count() > 0)
                         {
-                            dt = f2.CopyToDataTable();
+                            if (f1.Count() > 0) foreach (DataRow drT in f2) dt.ImportRow(drT);
+                            else dt = f2.CopyToDataTable();
                         }
 
                         foreach (DataRow drTipo in dt.Rows)
@@ -478,6 +479,7 @@ namespace PdvSales
                                 Functions2.PreenchelstProcessos("S[ Fechamento ] [ PROCESSADO ] " + idVda);
                             }
                         }
+                        else this.DeletaVendaNaoProcessada(idVda);
                     }
 
                 }
