@@ -190,7 +190,9 @@ namespace Testes
             // a venda 2 foi cancelada no PDV sem ter chegado ao Solus; a venda 1 é cancelada depois de importada.
             Ciclo(Vendas.Replace("#", "0") + "UPDATE exp_pdv_venda_cf SET processado = 1, cancelado = 1 WHERE id_pdv_venda_cf = 2");
             Assert.Equal("1 N | 2 S", L(main, "SELECT ID_EXTERNO, CANCELADO FROM VDAPDV ORDER BY ID_EXTERNO"));
-            Ciclo("UPDATE exp_pdv_venda_cf SET cancelado = 1 WHERE id_pdv_venda_cf = 1; UPDATE exp_pdv_venda_cf_item SET justificativa_cancelamento = 'DESISTENCIA' WHERE id_pdv_venda_cf = 1");
+            // a justificativa vem num só item; a venda é cancelada uma vez e o processamento diz que deu certo.
+            Assert.True(sup.ToModify("UPDATE exp_pdv_venda_cf SET cancelado = 1 WHERE id_pdv_venda_cf = 1; UPDATE exp_pdv_venda_cf_item SET justificativa_cancelamento = 'DESISTENCIA' WHERE id_pdv_venda_cf_item = 1"), sup.LastError);
+            Assert.True(new _ProcTabPdv().Processa());
             Assert.Equal("1 S S DESISTENCIA | 1 S S DESISTENCIA | 2 S S ", L(main, "SELECT ID_EXTERNO, V.CANCELADO, I.CANCELADO, IFNULL(JUSTIFICATIVA_CANCELAMENTO, '') " +
                 "FROM VDAPDV V JOIN VDAPDVITEM I ON I.IDVDAPDV = V.IDVDAPDV ORDER BY IDVDAPDVITEM"));
             Assert.Equal("100.0000 50.0000 0", L(main, "SELECT GROUP_CONCAT(ESTOATU ORDER BY CODPROD SEPARATOR ' '), (SELECT COUNT(*) FROM LANC_FIN WHERE IDLANCTELAS = 'C') FROM CDPRODUTOS"));

@@ -16,7 +16,7 @@ namespace PdvSales
     {
         private bool ProcessaCancelamento()
         {
-            bool ret = false;
+            bool ret = true;
 
             try
             {
@@ -27,8 +27,8 @@ namespace PdvSales
                 sb.Append("from exp_pdv_venda_cf cf ");
                 sb.Append("left join " + DataManager.BdSupervisorComplemento);
                 sb.AppendLine("exp_pdv_venda_cf_sat sat on cf.id_pdv_venda_cf = sat.id_pdv_venda_cf ");
-                sb.Append("left join " + DataManager.BdSupervisorComplemento);
-                sb.AppendLine("exp_pdv_venda_cf_item cfi on cf.id_pdv_venda_cf = cfi.id_pdv_venda_cf ");
+                sb.Append("left join (select id_pdv_venda_cf, max(justificativa_cancelamento) as justificativa_cancelamento from " + DataManager.BdSupervisorComplemento);
+                sb.AppendLine("exp_pdv_venda_cf_item group by id_pdv_venda_cf) cfi on cf.id_pdv_venda_cf = cfi.id_pdv_venda_cf ");
                 sb.Append("left join " + DataManager.BdSolusComplemento);
                 sb.AppendLine("CDOPERADORES op_a on op_a.CODOPER = cf.id_operador_caixa ");
                 sb.AppendLine("where cf.cancelado = 1  and processado = 0");
