@@ -128,6 +128,11 @@ namespace Testes
             Assert.Equal("1 1 101 100.0000 100.0000 2024-03-15 08:00:00 | 1 2 101 50.0000 50.0000 2024-03-15 08:05:00",
                 L(main, "SELECT CODLOJA, CODPDV, CODMOVIMENTO, VLRTOTAL, VLRPAGO, CAST(DHEMISSAO AS CHAR) FROM VDAPDV ORDER BY IDVDAPDV"));
             Assert.Equal("1,1 1,1     ", Processados());
+            // abertura cujo suprimento veio em duas formas: um só movimento
+            Ciclo("INSERT INTO exp_pdv_suprimento (id_pdv_suprimento, cod_pdv, id_operador_caixa, datahora_emissao, data_movto, vlr_total) VALUES (3, 1, 1, '2024-03-15 14:00', '2024-03-15', 100);" +
+                "INSERT INTO exp_pdv_suprimento_pgto (id_pdv_suprimento, id_forma_pgto, valor) VALUES (3, 1, 60), (3, 2, 40);" +
+                "INSERT INTO exp_pdv_abertura_caixa (id_pdv_suprimento, cod_pdv, id_operador_caixa, datahora_emissao, data_movto) VALUES (3, 1, 1, '2024-03-15 14:00', '2024-03-15');");
+            Assert.Equal("3", L(main, "SELECT COUNT(*) FROM VDAPDV"));
             NadaNovoNoSegundoCiclo();
         }
 
@@ -138,6 +143,10 @@ namespace Testes
             Assert.Equal("1 103 30.0000 1 30.0000", L(main, "SELECT V.CODPDV, CODMOVIMENTO, VLRTOTAL, CODFORMA, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV"));
             Assert.Equal(" 1     ", Processados());
             Assert.Contains(Functions2.listaProcessos, p => p.EndsWith("S[ Suprimento ] [ PROCESSADO ] 1"));
+            // suprimento em duas formas: um só movimento com as duas
+            Ciclo("INSERT INTO exp_pdv_suprimento (id_pdv_suprimento, cod_pdv, id_operador_caixa, datahora_emissao, data_movto, vlr_total) VALUES (4, 2, 1, '2024-03-15 11:00', '2024-03-15', 50);" +
+                "INSERT INTO exp_pdv_suprimento_pgto (id_pdv_suprimento, id_forma_pgto, valor) VALUES (4, 1, 35), (4, 2, 15);");
+            Assert.Equal("2 50.0000 1 35.0000 | 2 50.0000 2 15.0000", L(main, "SELECT V.IDVDAPDV, VLRTOTAL, CODFORMA, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV WHERE CODPDV = 2 ORDER BY CODFORMA"));
             NadaNovoNoSegundoCiclo();
         }
 
@@ -148,6 +157,10 @@ namespace Testes
             Assert.Equal("2 102 40.0000 1 40.0000 PAGAMENTO FORNECEDOR", L(main, "SELECT V.CODPDV, CODMOVIMENTO, VLRTOTAL, CODFORMA, VLRFORMAPGTO, OBSERVACAO FROM VDAPDV V " +
                 "JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV JOIN VDA_OBSERVACAO O ON O.IDVDAPDV = V.IDVDAPDV"));
             Assert.Equal("  1    ", Processados());
+            // sangria em duas formas: um só movimento com as duas
+            Ciclo("INSERT INTO exp_pdv_sangria (cod_pdv, id_operador_caixa, datahora_emissao, data_movto, vlr_total, obs) VALUES (1, 1, '2024-03-15 13:00', '2024-03-15', 50, 'Deposito');" +
+                "INSERT INTO exp_pdv_sangria_pgto (id_pdv_sangria, id_forma_pgto, valor) VALUES (2, 1, 30), (2, 2, 20);");
+            Assert.Equal("2 50.0000 1 30.0000 | 2 50.0000 2 20.0000", L(main, "SELECT V.IDVDAPDV, VLRTOTAL, CODFORMA, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV WHERE CODPDV = 1 ORDER BY CODFORMA"));
             NadaNovoNoSegundoCiclo();
         }
 

@@ -34,6 +34,9 @@ namespace PdvSales
 
                 foreach (DataRow rowSangria in dtSangrias.Rows)
                 {
+                    DataRow[] formasSangria = dtSangrias.Select("id_pdv_sangria = " + rowSangria["id_pdv_sangria"]);
+                    if (formasSangria[0] != rowSangria) continue;
+
                     var vda = new ClsSerializar._VendaPDV();
                     vda.Start();
                     vda.InfoVenda = new ClsSerializar._InfoVenda();
@@ -50,17 +53,17 @@ namespace PdvSales
                     vda.Valores.Pagar = rowSangria["vlr_total"].ToDecimal();
                     vda.Valores.Pago = rowSangria["vlr_total"].ToDecimal();
                     vda.Observacoes.Observacao = ConvertType.ToString(rowSangria["obs"]);
-                    vda.FormasList.Add(new ClsSerializar._FormaPGTO());
 
 
                     vda.Observacoes.Observacao = rowSangria["obs"].AsString();
-                    if (vda.FormasList.Count > 0)
+                    for (int i = 0; i < formasSangria.Length; i++)
                     {
-                        vda.FormasList[0].CodForma = rowSangria["CODFORMA"].ToInt32();
-                        vda.FormasList[0].Descricao = rowSangria["DESCRICAO"].AsString();
-                        vda.FormasList[0].ValorForma = rowSangria["valor"].ToDecimal();
-                        vda.FormasList[0].ValorPago = rowSangria["valor"].ToDecimal();
-                        vda.FormasList[0].ValorPagar = rowSangria["valor"].ToDecimal();
+                        vda.FormasList.Add(new ClsSerializar._FormaPGTO());
+                        vda.FormasList[i].CodForma = formasSangria[i]["CODFORMA"].ToInt32();
+                        vda.FormasList[i].Descricao = formasSangria[i]["DESCRICAO"].AsString();
+                        vda.FormasList[i].ValorForma = formasSangria[i]["valor"].ToDecimal();
+                        vda.FormasList[i].ValorPago = formasSangria[i]["valor"].ToDecimal();
+                        vda.FormasList[i].ValorPagar = formasSangria[i]["valor"].ToDecimal();
                     }
 
                     int idVenda = 0;

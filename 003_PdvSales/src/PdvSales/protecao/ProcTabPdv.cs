@@ -598,6 +598,8 @@ namespace PdvSales
 
                 foreach (DataRow dr in dt.Rows)
                 {
+                    if (dt.Select("id_pdv_abertura_caixa = " + dr["id_pdv_abertura_caixa"])[0] != dr) continue;
+
                     _VendaPDV vp = new _VendaPDV();
                     vp.Start();
                     vp.InfoVenda = new _InfoVenda();
@@ -688,6 +690,9 @@ namespace PdvSales
 
                 foreach (DataRow dr in dt.Rows)
                 {
+                    DataRow[] formasSuprimento = dt.Select("id_pdv_suprimento = " + dr["id_pdv_suprimento"]);
+                    if (formasSuprimento[0] != dr) continue;
+
                     _VendaPDV vp = new _VendaPDV();
                     vp.Start();
                     vp.InfoVenda = new _InfoVenda();
@@ -703,14 +708,14 @@ namespace PdvSales
                     vp.Valores.Pagar = ConvertType.ToDecimal(dr["vlr_total"]);
                     vp.Valores.Pago = ConvertType.ToDecimal(dr["vlr_total"]);
 
-                    vp.FormasList.Add(new _FormaPGTO());
-                    if (vp.FormasList.Count > 0)
+                    for (int i = 0; i < formasSuprimento.Length; i++)
                     {
-                        vp.FormasList[0].CodForma = ConvertType.ToInt32(dr["CODFORMA"]);
-                        vp.FormasList[0].Descricao = dr["DESCRICAO"].AsString();
-                        vp.FormasList[0].ValorForma = ConvertType.ToDecimal(dr["valor"]);
-                        vp.FormasList[0].ValorPago = ConvertType.ToDecimal(dr["valor"]);
-                        vp.FormasList[0].ValorPagar = ConvertType.ToDecimal(dr["valor"]);
+                        vp.FormasList.Add(new _FormaPGTO());
+                        vp.FormasList[i].CodForma = ConvertType.ToInt32(formasSuprimento[i]["CODFORMA"]);
+                        vp.FormasList[i].Descricao = formasSuprimento[i]["DESCRICAO"].AsString();
+                        vp.FormasList[i].ValorForma = ConvertType.ToDecimal(formasSuprimento[i]["valor"]);
+                        vp.FormasList[i].ValorPago = ConvertType.ToDecimal(formasSuprimento[i]["valor"]);
+                        vp.FormasList[i].ValorPagar = ConvertType.ToDecimal(formasSuprimento[i]["valor"]);
                     }
 
                     int idVDa = 0;
