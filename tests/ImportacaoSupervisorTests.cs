@@ -171,6 +171,15 @@ namespace Testes
             Assert.Equal("1 110 20 1 CLIENTE DEMONSTRACAO 20.0000 0.0000 900000001 3 1 20.0000", L(main, "SELECT V.CODPDV, CODMOVIMENTO, COO, CODCLI, CLI_NOME, VLRTOTAL, V.VLRACRES, NUMSERIEECF, " +
                 "CODFORMA, CODCOND, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV"));
             Assert.Equal("   1   ", Processados());
+            // recarga com processado = 0 no cartão em duas parcelas: uma forma e os dois títulos
+            Ciclo("INSERT INTO exp_pdv_venda_cnf (id_empresa, cod_pdv, id_operador_caixa, id_cliente, coo, num_serie_ecf, datahora_emissao, data_movto, vlr_subtotal, vlr_total, processado) VALUES " +
+                "(1, 1, 1, 1, 21, '900000001', '2024-03-15 11:30', '2024-03-15', 30, 30, 0);" +
+                "INSERT INTO exp_pdv_venda_cnf_item (id_pdv_venda_cnf, totalizador, valor) VALUES (2, 'RECARGA', 30);" +
+                "INSERT INTO exp_pdv_venda_cnf_pgto (id_pdv_venda_cnf, id_forma_pgto, id_cond_pgto, vlr_pago, vlr_recebido, vlr_troco) VALUES (2, 3, 1, 30, 30, 0);" +
+                "INSERT INTO exp_lanc_fin_titulo (cod_status, tipo_pgto, vlr_titulo, vlr_sem_tx_adm, id_forma_pgto) VALUES ('AB', 'C', 15, 15, 3), ('AB', 'C', 15, 15, 3);" +
+                "INSERT INTO exp_pdv_venda_cnf_pgto_cond (id_pdv_venda_cnf, id_lanc_fin_titulo, data_vcto, vlr_parcela) VALUES (2, 1, '2024-04-15', 15), (2, 2, '2024-05-15', 15);");
+            Assert.Equal("3 30.0000 | 15.0000 2024-04-15 00:00:00 | 15.0000 2024-05-15 00:00:00", L(main, "SELECT CODFORMA, VLRFORMAPGTO FROM VDAFORMAPGTO F JOIN VDAPDV V ON V.IDVDAPDV = F.IDVDAPDV WHERE COO = 21") + " | " +
+                L(main, "SELECT VLRTITULO, CAST(DTVENC AS CHAR) FROM LANC_FIN L JOIN VDAPDV V ON V.IDVDAPDV = L.IDREF AND IDLANCTELAS = 'C' WHERE COO = 21 ORDER BY DTVENC"));
             NadaNovoNoSegundoCiclo();
         }
 

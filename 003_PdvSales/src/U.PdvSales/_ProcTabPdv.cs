@@ -170,8 +170,6 @@ namespace PdvSales
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
                 strSql.AppendLine("exp_pdv_venda_cnf cnf on cnf.id_pdv_venda_cnf = cnfp.id_pdv_venda_cnf and isnull(cnf.processado,0) != 1 ");
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
-                strSql.AppendLine("exp_pdv_venda_cnf_pgto_cond cnfpc on cnfpc.id_pdv_venda_cnf = cnf.id_pdv_venda_cnf ");
-                strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
                 strSql.AppendLine("imp_cad_administradora a on a.id_administradora = cnfp.id_administradora ");
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
                 strSql.AppendLine("imp_cad_forma_pgto fp on fp.id_forma_pgto = cnfp.id_forma_pgto ");
@@ -212,8 +210,7 @@ namespace PdvSales
                 strSql.AppendLine("left join ").Append(DataManager.BdSolusComplemento);
                 strSql.AppendLine("CDADMINISTRADORAS a_a on a_a.codadministradora = tit.id_administradora ");
 
-                strSql.AppendLine(" where (cnf.processado is null  and cnf.id_pdv_venda_cnf > 0) ");
-                strSql.AppendLine(" or (cnf.processado = 0  and cnf.id_pdv_venda_cnf > 0 and cnf.cancelado = 1) ");
+                strSql.AppendLine(" where isnull(cnf.processado,0) != 1 and cnf.id_pdv_venda_cnf > 0 ");
 
                 strSql.AppendLine("group by cnf.id_pdv_venda_cnf ");
                 strSql.AppendLine(",tit.cod_status ");
