@@ -70,9 +70,9 @@ namespace PdvSales
                     int? paf = 0;
                     if (GravarVdaPdv(out idVenda, vda, out paf, true, false))
                     {
-                        retorno = AtualizaSangriaProcessada(rowSangria["id_pdv_sangria"].ToInt32());
-                        if (!retorno)
+                        if (!AtualizaSangriaProcessada(rowSangria["id_pdv_sangria"].ToInt32()))
                         {
+                            retorno = false;
                             DeletaSangriaNaoProcessada(idVenda);
                         }
                         else
@@ -426,9 +426,9 @@ namespace PdvSales
                     int? paf = 0;
                     if (GravarVdaPdv(out idVenda, vda, out paf, true, true))
                     {
-                        retorno = AtualizaRecargaProcessada(id_cnf);
-                        if (!retorno)
+                        if (!AtualizaRecargaProcessada(id_cnf))
                         {
+                            retorno = false;
                             DeletaSangriaNaoProcessada(idVenda);
                         }
                     }

@@ -619,9 +619,9 @@ namespace PdvSales
                     int? idAb = 0;
                     if (GravarVdaPdv(out idVDa, vp, out idAb, true, false))
                     {
-                        ok = AtualizaAberturaProcessada(ConvertType.ToInt32(dr["id_pdv_abertura_caixa"]), ConvertType.ToInt32(dr["id_pdv_suprimento"]));
-                        if (!ok)
+                        if (!AtualizaAberturaProcessada(ConvertType.ToInt32(dr["id_pdv_abertura_caixa"]), ConvertType.ToInt32(dr["id_pdv_suprimento"])))
                         {
+                            ok = false;
                             DeletaAberturaNaoProcessada(idVDa);
                         }
                     }
@@ -722,9 +722,9 @@ namespace PdvSales
                     int? idAb = 0;
                     if (GravarVdaPdv(out idVDa, vp, out idAb, true, false))
                     {
-                        ok = AtualizaSuprimentoProcessado(ConvertType.ToInt32(dr["id_pdv_suprimento"]));
-                        if (!ok)
+                        if (!AtualizaSuprimentoProcessado(ConvertType.ToInt32(dr["id_pdv_suprimento"])))
                         {
+                            ok = false;
                             DeletaSuprimentoNaoProcessado(idVDa);
                         }
                         else
