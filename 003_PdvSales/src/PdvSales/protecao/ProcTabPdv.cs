@@ -39,7 +39,7 @@ namespace PdvSales
             try
             {
                 CuponsProcessados.Clear();
-                string SQLSelect = DataManager.MainDatabase.getSqlLimitandoRegistros("SELECT COO, DHEMISSAO, CODPDV, TIPO, SERIE FROM VDAPDV ORDER BY IDVDAPDV", DataManager.Parameters.Stv.NrVendasCache);
+                string SQLSelect = DataManager.MainDatabase.getSqlLimitandoRegistros("SELECT COO, DHEMISSAO, CODPDV, TIPO, SERIE FROM VDAPDV ORDER BY IDVDAPDV DESC", DataManager.Parameters.Stv.NrVendasCache);
                 DataSet dsTemp = DataManager.MainDatabase.AsDataset(SQLSelect);
                 for (int i = dsTemp.Tables[0].Rows.Count - 1; i >= 0; i--)
                 {
