@@ -128,6 +128,11 @@ namespace Testes
             Assert.Equal("1 1 101 100.0000 100.0000 2024-03-15 08:00:00 | 1 2 101 50.0000 50.0000 2024-03-15 08:05:00",
                 L(main, "SELECT CODLOJA, CODPDV, CODMOVIMENTO, VLRTOTAL, VLRPAGO, CAST(DHEMISSAO AS CHAR) FROM VDAPDV ORDER BY IDVDAPDV"));
             Assert.Equal("1,1 1,1     ", Processados());
+            // abertura cujo suprimento veio em duas formas: um só movimento
+            Ciclo("INSERT INTO exp_pdv_suprimento (id_pdv_suprimento, cod_pdv, id_operador_caixa, datahora_emissao, data_movto, vlr_total) VALUES (3, 1, 1, '2024-03-15 14:00', '2024-03-15', 100);" +
+                "INSERT INTO exp_pdv_suprimento_pgto (id_pdv_suprimento, id_forma_pgto, valor) VALUES (3, 1, 60), (3, 2, 40);" +
+                "INSERT INTO exp_pdv_abertura_caixa (id_pdv_suprimento, cod_pdv, id_operador_caixa, datahora_emissao, data_movto) VALUES (3, 1, 1, '2024-03-15 14:00', '2024-03-15');");
+            Assert.Equal("3", L(main, "SELECT COUNT(*) FROM VDAPDV"));
             NadaNovoNoSegundoCiclo();
         }
 
@@ -138,6 +143,10 @@ namespace Testes
             Assert.Equal("1 103 30.0000 1 30.0000", L(main, "SELECT V.CODPDV, CODMOVIMENTO, VLRTOTAL, CODFORMA, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV"));
             Assert.Equal(" 1     ", Processados());
             Assert.Contains(Functions2.listaProcessos, p => p.EndsWith("S[ Suprimento ] [ PROCESSADO ] 1"));
+            // suprimento em duas formas: um só movimento com as duas
+            Ciclo("INSERT INTO exp_pdv_suprimento (id_pdv_suprimento, cod_pdv, id_operador_caixa, datahora_emissao, data_movto, vlr_total) VALUES (4, 2, 1, '2024-03-15 11:00', '2024-03-15', 50);" +
+                "INSERT INTO exp_pdv_suprimento_pgto (id_pdv_suprimento, id_forma_pgto, valor) VALUES (4, 1, 35), (4, 2, 15);");
+            Assert.Equal("2 50.0000 1 35.0000 | 2 50.0000 2 15.0000", L(main, "SELECT V.IDVDAPDV, VLRTOTAL, CODFORMA, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV WHERE CODPDV = 2 ORDER BY CODFORMA"));
             NadaNovoNoSegundoCiclo();
         }
 
@@ -148,6 +157,10 @@ namespace Testes
             Assert.Equal("2 102 40.0000 1 40.0000 PAGAMENTO FORNECEDOR", L(main, "SELECT V.CODPDV, CODMOVIMENTO, VLRTOTAL, CODFORMA, VLRFORMAPGTO, OBSERVACAO FROM VDAPDV V " +
                 "JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV JOIN VDA_OBSERVACAO O ON O.IDVDAPDV = V.IDVDAPDV"));
             Assert.Equal("  1    ", Processados());
+            // sangria em duas formas: um só movimento com as duas
+            Ciclo("INSERT INTO exp_pdv_sangria (cod_pdv, id_operador_caixa, datahora_emissao, data_movto, vlr_total, obs) VALUES (1, 1, '2024-03-15 13:00', '2024-03-15', 50, 'Deposito');" +
+                "INSERT INTO exp_pdv_sangria_pgto (id_pdv_sangria, id_forma_pgto, valor) VALUES (2, 1, 30), (2, 2, 20);");
+            Assert.Equal("2 50.0000 1 30.0000 | 2 50.0000 2 20.0000", L(main, "SELECT V.IDVDAPDV, VLRTOTAL, CODFORMA, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV WHERE CODPDV = 1 ORDER BY CODFORMA"));
             NadaNovoNoSegundoCiclo();
         }
 
@@ -158,6 +171,15 @@ namespace Testes
             Assert.Equal("1 110 20 1 CLIENTE DEMONSTRACAO 20.0000 0.0000 900000001 3 1 20.0000", L(main, "SELECT V.CODPDV, CODMOVIMENTO, COO, CODCLI, CLI_NOME, VLRTOTAL, V.VLRACRES, NUMSERIEECF, " +
                 "CODFORMA, CODCOND, VLRFORMAPGTO FROM VDAPDV V JOIN VDAFORMAPGTO F ON F.IDVDAPDV = V.IDVDAPDV"));
             Assert.Equal("   1   ", Processados());
+            // recarga com processado = 0 no cartão em duas parcelas: uma forma e os dois títulos
+            Ciclo("INSERT INTO exp_pdv_venda_cnf (id_empresa, cod_pdv, id_operador_caixa, id_cliente, coo, num_serie_ecf, datahora_emissao, data_movto, vlr_subtotal, vlr_total, processado) VALUES " +
+                "(1, 1, 1, 1, 21, '900000001', '2024-03-15 11:30', '2024-03-15', 30, 30, 0);" +
+                "INSERT INTO exp_pdv_venda_cnf_item (id_pdv_venda_cnf, totalizador, valor) VALUES (2, 'RECARGA', 30);" +
+                "INSERT INTO exp_pdv_venda_cnf_pgto (id_pdv_venda_cnf, id_forma_pgto, id_cond_pgto, vlr_pago, vlr_recebido, vlr_troco) VALUES (2, 3, 1, 30, 30, 0);" +
+                "INSERT INTO exp_lanc_fin_titulo (cod_status, tipo_pgto, vlr_titulo, vlr_sem_tx_adm, id_forma_pgto) VALUES ('AB', 'C', 15, 15, 3), ('AB', 'C', 15, 15, 3);" +
+                "INSERT INTO exp_pdv_venda_cnf_pgto_cond (id_pdv_venda_cnf, id_lanc_fin_titulo, data_vcto, vlr_parcela) VALUES (2, 1, '2024-04-15', 15), (2, 2, '2024-05-15', 15);");
+            Assert.Equal("3 30.0000 | 15.0000 2024-04-15 00:00:00 | 15.0000 2024-05-15 00:00:00", L(main, "SELECT CODFORMA, VLRFORMAPGTO FROM VDAFORMAPGTO F JOIN VDAPDV V ON V.IDVDAPDV = F.IDVDAPDV WHERE COO = 21") + " | " +
+                L(main, "SELECT VLRTITULO, CAST(DTVENC AS CHAR) FROM LANC_FIN L JOIN VDAPDV V ON V.IDVDAPDV = L.IDREF AND IDLANCTELAS = 'C' WHERE COO = 21 ORDER BY DTVENC"));
             NadaNovoNoSegundoCiclo();
         }
 
@@ -190,7 +212,9 @@ namespace Testes
             // a venda 2 foi cancelada no PDV sem ter chegado ao Solus; a venda 1 é cancelada depois de importada.
             Ciclo(Vendas.Replace("#", "0") + "UPDATE exp_pdv_venda_cf SET processado = 1, cancelado = 1 WHERE id_pdv_venda_cf = 2");
             Assert.Equal("1 N | 2 S", L(main, "SELECT ID_EXTERNO, CANCELADO FROM VDAPDV ORDER BY ID_EXTERNO"));
-            Ciclo("UPDATE exp_pdv_venda_cf SET cancelado = 1 WHERE id_pdv_venda_cf = 1; UPDATE exp_pdv_venda_cf_item SET justificativa_cancelamento = 'DESISTENCIA' WHERE id_pdv_venda_cf = 1");
+            // a justificativa vem num só item; a venda é cancelada uma vez e o processamento diz que deu certo.
+            Assert.True(sup.ToModify("UPDATE exp_pdv_venda_cf SET cancelado = 1 WHERE id_pdv_venda_cf = 1; UPDATE exp_pdv_venda_cf_item SET justificativa_cancelamento = 'DESISTENCIA' WHERE id_pdv_venda_cf_item = 1"), sup.LastError);
+            Assert.True(new _ProcTabPdv().Processa());
             Assert.Equal("1 S S DESISTENCIA | 1 S S DESISTENCIA | 2 S S ", L(main, "SELECT ID_EXTERNO, V.CANCELADO, I.CANCELADO, IFNULL(JUSTIFICATIVA_CANCELAMENTO, '') " +
                 "FROM VDAPDV V JOIN VDAPDVITEM I ON I.IDVDAPDV = V.IDVDAPDV ORDER BY IDVDAPDVITEM"));
             Assert.Equal("100.0000 50.0000 0", L(main, "SELECT GROUP_CONCAT(ESTOATU ORDER BY CODPROD SEPARATOR ' '), (SELECT COUNT(*) FROM LANC_FIN WHERE IDLANCTELAS = 'C') FROM CDPRODUTOS"));

@@ -34,6 +34,9 @@ namespace PdvSales
 
                 foreach (DataRow rowSangria in dtSangrias.Rows)
                 {
+                    DataRow[] formasSangria = dtSangrias.Select("id_pdv_sangria = " + rowSangria["id_pdv_sangria"]);
+                    if (formasSangria[0] != rowSangria) continue;
+
                     var vda = new ClsSerializar._VendaPDV();
                     vda.Start();
                     vda.InfoVenda = new ClsSerializar._InfoVenda();
@@ -50,26 +53,26 @@ namespace PdvSales
                     vda.Valores.Pagar = rowSangria["vlr_total"].ToDecimal();
                     vda.Valores.Pago = rowSangria["vlr_total"].ToDecimal();
                     vda.Observacoes.Observacao = ConvertType.ToString(rowSangria["obs"]);
-                    vda.FormasList.Add(new ClsSerializar._FormaPGTO());
 
 
                     vda.Observacoes.Observacao = rowSangria["obs"].AsString();
-                    if (vda.FormasList.Count > 0)
+                    for (int i = 0; i < formasSangria.Length; i++)
                     {
-                        vda.FormasList[0].CodForma = rowSangria["CODFORMA"].ToInt32();
-                        vda.FormasList[0].Descricao = rowSangria["DESCRICAO"].AsString();
-                        vda.FormasList[0].ValorForma = rowSangria["valor"].ToDecimal();
-                        vda.FormasList[0].ValorPago = rowSangria["valor"].ToDecimal();
-                        vda.FormasList[0].ValorPagar = rowSangria["valor"].ToDecimal();
+                        vda.FormasList.Add(new ClsSerializar._FormaPGTO());
+                        vda.FormasList[i].CodForma = formasSangria[i]["CODFORMA"].ToInt32();
+                        vda.FormasList[i].Descricao = formasSangria[i]["DESCRICAO"].AsString();
+                        vda.FormasList[i].ValorForma = formasSangria[i]["valor"].ToDecimal();
+                        vda.FormasList[i].ValorPago = formasSangria[i]["valor"].ToDecimal();
+                        vda.FormasList[i].ValorPagar = formasSangria[i]["valor"].ToDecimal();
                     }
 
                     int idVenda = 0;
                     int? paf = 0;
                     if (GravarVdaPdv(out idVenda, vda, out paf, true, false))
                     {
-                        retorno = AtualizaSangriaProcessada(rowSangria["id_pdv_sangria"].ToInt32());
-                        if (!retorno)
+                        if (!AtualizaSangriaProcessada(rowSangria["id_pdv_sangria"].ToInt32()))
                         {
+                            retorno = false;
                             DeletaSangriaNaoProcessada(idVenda);
                         }
                         else
@@ -167,8 +170,6 @@ namespace PdvSales
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
                 strSql.AppendLine("exp_pdv_venda_cnf cnf on cnf.id_pdv_venda_cnf = cnfp.id_pdv_venda_cnf and isnull(cnf.processado,0) != 1 ");
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
-                strSql.AppendLine("exp_pdv_venda_cnf_pgto_cond cnfpc on cnfpc.id_pdv_venda_cnf = cnf.id_pdv_venda_cnf ");
-                strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
                 strSql.AppendLine("imp_cad_administradora a on a.id_administradora = cnfp.id_administradora ");
                 strSql.Append("left join ").Append(DataManager.BdSupervisorComplemento);
                 strSql.AppendLine("imp_cad_forma_pgto fp on fp.id_forma_pgto = cnfp.id_forma_pgto ");
@@ -209,8 +210,7 @@ namespace PdvSales
                 strSql.AppendLine("left join ").Append(DataManager.BdSolusComplemento);
                 strSql.AppendLine("CDADMINISTRADORAS a_a on a_a.codadministradora = tit.id_administradora ");
 
-                strSql.AppendLine(" where (cnf.processado is null  and cnf.id_pdv_venda_cnf > 0) ");
-                strSql.AppendLine(" or (cnf.processado = 0  and cnf.id_pdv_venda_cnf > 0 and cnf.cancelado = 1) ");
+                strSql.AppendLine(" where isnull(cnf.processado,0) != 1 and cnf.id_pdv_venda_cnf > 0 ");
 
                 strSql.AppendLine("group by cnf.id_pdv_venda_cnf ");
                 strSql.AppendLine(",tit.cod_status ");
@@ -427,9 +427,9 @@ namespace PdvSales
                     int? paf = 0;
                     if (GravarVdaPdv(out idVenda, vda, out paf, true, true))
                     {
-                        retorno = AtualizaRecargaProcessada(id_cnf);
-                        if (!retorno)
+                        if (!AtualizaRecargaProcessada(id_cnf))
                         {
+                            retorno = false;
                             DeletaSangriaNaoProcessada(idVenda);
                         }
                     }

@@ -39,7 +39,7 @@ namespace PdvSales
             try
             {
                 CuponsProcessados.Clear();
-                string SQLSelect = DataManager.MainDatabase.getSqlLimitandoRegistros("SELECT COO, DHEMISSAO, CODPDV, TIPO, SERIE FROM VDAPDV ORDER BY IDVDAPDV", DataManager.Parameters.Stv.NrVendasCache);
+                string SQLSelect = DataManager.MainDatabase.getSqlLimitandoRegistros("SELECT COO, DHEMISSAO, CODPDV, TIPO, SERIE FROM VDAPDV ORDER BY IDVDAPDV DESC", DataManager.Parameters.Stv.NrVendasCache);
                 DataSet dsTemp = DataManager.MainDatabase.AsDataset(SQLSelect);
                 for (int i = dsTemp.Tables[0].Rows.Count - 1; i >= 0; i--)
                 {
@@ -598,6 +598,8 @@ namespace PdvSales
 
                 foreach (DataRow dr in dt.Rows)
                 {
+                    if (dt.Select("id_pdv_abertura_caixa = " + dr["id_pdv_abertura_caixa"])[0] != dr) continue;
+
                     _VendaPDV vp = new _VendaPDV();
                     vp.Start();
                     vp.InfoVenda = new _InfoVenda();
@@ -617,9 +619,9 @@ namespace PdvSales
                     int? idAb = 0;
                     if (GravarVdaPdv(out idVDa, vp, out idAb, true, false))
                     {
-                        ok = AtualizaAberturaProcessada(ConvertType.ToInt32(dr["id_pdv_abertura_caixa"]), ConvertType.ToInt32(dr["id_pdv_suprimento"]));
-                        if (!ok)
+                        if (!AtualizaAberturaProcessada(ConvertType.ToInt32(dr["id_pdv_abertura_caixa"]), ConvertType.ToInt32(dr["id_pdv_suprimento"])))
                         {
+                            ok = false;
                             DeletaAberturaNaoProcessada(idVDa);
                         }
                     }
@@ -688,6 +690,9 @@ namespace PdvSales
 
                 foreach (DataRow dr in dt.Rows)
                 {
+                    DataRow[] formasSuprimento = dt.Select("id_pdv_suprimento = " + dr["id_pdv_suprimento"]);
+                    if (formasSuprimento[0] != dr) continue;
+
                     _VendaPDV vp = new _VendaPDV();
                     vp.Start();
                     vp.InfoVenda = new _InfoVenda();
@@ -703,23 +708,23 @@ namespace PdvSales
                     vp.Valores.Pagar = ConvertType.ToDecimal(dr["vlr_total"]);
                     vp.Valores.Pago = ConvertType.ToDecimal(dr["vlr_total"]);
 
-                    vp.FormasList.Add(new _FormaPGTO());
-                    if (vp.FormasList.Count > 0)
+                    for (int i = 0; i < formasSuprimento.Length; i++)
                     {
-                        vp.FormasList[0].CodForma = ConvertType.ToInt32(dr["CODFORMA"]);
-                        vp.FormasList[0].Descricao = dr["DESCRICAO"].AsString();
-                        vp.FormasList[0].ValorForma = ConvertType.ToDecimal(dr["valor"]);
-                        vp.FormasList[0].ValorPago = ConvertType.ToDecimal(dr["valor"]);
-                        vp.FormasList[0].ValorPagar = ConvertType.ToDecimal(dr["valor"]);
+                        vp.FormasList.Add(new _FormaPGTO());
+                        vp.FormasList[i].CodForma = ConvertType.ToInt32(formasSuprimento[i]["CODFORMA"]);
+                        vp.FormasList[i].Descricao = formasSuprimento[i]["DESCRICAO"].AsString();
+                        vp.FormasList[i].ValorForma = ConvertType.ToDecimal(formasSuprimento[i]["valor"]);
+                        vp.FormasList[i].ValorPago = ConvertType.ToDecimal(formasSuprimento[i]["valor"]);
+                        vp.FormasList[i].ValorPagar = ConvertType.ToDecimal(formasSuprimento[i]["valor"]);
                     }
 
                     int idVDa = 0;
                     int? idAb = 0;
                     if (GravarVdaPdv(out idVDa, vp, out idAb, true, false))
                     {
-                        ok = AtualizaSuprimentoProcessado(ConvertType.ToInt32(dr["id_pdv_suprimento"]));
-                        if (!ok)
+                        if (!AtualizaSuprimentoProcessado(ConvertType.ToInt32(dr["id_pdv_suprimento"])))
                         {
+                            ok = false;
                             DeletaSuprimentoNaoProcessado(idVDa);
                         }
                         else
