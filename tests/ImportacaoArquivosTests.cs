@@ -117,6 +117,9 @@ namespace Testes
             pedido.InfoVenda.CodPedidos.Add(new Pedido { CodPedido = 55 });
             pedido.FormasList.Add(new _FormaPGTO { CodForma = 2, ValorForma = 25 });
             pedido.FinancList.Add(new _Financeiro { CodFormaPgto = 2, VlrTit = 25, DtVenc = Dia, Banco = 1, NrCheque = "000123" });
+            // Crédito de consórcio (plano da administradora com SUP_ID 594): plano e centro da administradora, operação da forma.
+            pedido.FinancList.Add(new _Financeiro { TipoTrans = _Financeiro._TipoTrans.Credito, IDAdministradora = 1, Aberto = true, CodFormaPgto = 3, VlrTit = 2, DtVenc = Dia });
+            Assert.True(db.ToModify("INSERT INTO PLANO_CONTAS VALUES (2, 'CONSORCIO', 594); INSERT INTO CDADMINISTRADORAS (CODADMINISTRADORA, NOME, CODPLANOCONTAPAGAR, CODCENTROCUSTOPAGAR) VALUES (1, 'CONSORCIO', 2, 1)"), db.LastError);
             Gravar("pdv1_101.vda", VendaAPrazo(101));
             Gravar("pdv1_102.vda", pedido);
             Ciclo();
@@ -128,7 +131,8 @@ namespace Testes
             Assert.Equal("7891000000014:1:2.5000:060|7891000000021:1:3.0000:000", Linhas("SELECT CODBARRA, CODGENERO, PRECOCUSTO, CSTICMS FROM VDAPDVITEM I JOIN VDAPDV V USING (IDVDAPDV) WHERE COO = 101 ORDER BY 1"));
             Assert.Equal("7891000000014:55:12:S|7891000000038:0:0:N", Linhas("SELECT CODBARRA, COD_PEDIDO, COD_COMANDA, CARTAO_PROMOCAO FROM VDAPDVITEM I JOIN VDAPDV V USING (IDVDAPDV) WHERE COO = 102 ORDER BY 1"));
             Assert.Equal("101:1:10.0000|101:4:6.5000|102:2:25.0000", Linhas("SELECT COO, CODFORMA, VLRFORMAPGTO FROM VDAFORMAPGTO JOIN VDAPDV USING (IDVDAPDV) ORDER BY 1, 2"));
-            Assert.Equal("101:1:AB:6.5000|102:0:BT:25.0000", Linhas("SELECT COO, L.CODCLI, STATUS, VLRTITULO FROM LANC_FIN L JOIN VDAPDV V ON V.IDVDAPDV = L.IDREF AND IDLANCTELAS = 'C' ORDER BY 1"));
+            Assert.Equal("101:1:AB:6.5000|102:0:AB:2.0000|102:0:BT:25.0000", Linhas("SELECT COO, L.CODCLI, STATUS, VLRTITULO FROM LANC_FIN L JOIN VDAPDV V ON V.IDVDAPDV = L.IDREF AND IDLANCTELAS = 'C' ORDER BY 1, 3"));
+            Assert.Equal("1:2", Linhas("SELECT CODOPERACAO, IDPLANOCONTAS FROM LANC_FIN JOIN LANC_FIN_RATEIOS USING (IDLANCFIN) WHERE TIPOTRANS = 'D'"));
             Assert.Equal("186.5000", Linhas("SELECT SALDO FROM CDCLIENTES WHERE CODCLI = 1"));
             Assert.Equal("000123:25.0000", Linhas("SELECT NRCHEQUE, SALDO FROM LANC_CHEQUES, CDCONTACORR"));
             Assert.Equal("101:ENTREGAR NO BALCAO|102:1:55", Linhas("SELECT COO, OBSERVACAO FROM VDA_OBSERVACAO JOIN VDAPDV USING (IDVDAPDV)") + "|" +
@@ -241,6 +245,15 @@ namespace Testes
             Assert.Contains(Functions2.listaProcessos, l => l.EndsWith("[ VDA ] [ PROCESSADO ]  pdv1_101.vda"));
             Assert.Equal("1:2:1:1:1", string.Join(":", new[] { "VDAPDV", "VDAPDVITEM", "VDA_OBSERVACAO", "LANC_FIN_RATEIOS" }.Select(t => Linhas("SELECT COUNT(*) FROM " + t)))
                 + ":" + Linhas("SELECT COUNT(*) FROM LANC_FIN WHERE IDLANCTELAS = 'C'"));
+
+            // Título pago cujo movimento da conta corrente não grava: a venda não entra e não sobra financeiro.
+            db.ToModify("RENAME TABLE LANC_CONTAS TO CONTAS_FORA");
+            var paga = Venda(102, Item(Refri, 1, 5));
+            paga.FinancList.Add(new _Financeiro { CodFormaPgto = 1, VlrTit = 5, DtVenc = Dia });
+            Gravar("pdv1_102.vda", paga);
+            Ciclo();
+            Assert.Equal(new[] { "pdv1_102.inf", "pdv1_102.vda" }, Arquivos("NaoProcessados"));
+            Assert.Equal("1:1", Linhas("SELECT COUNT(*) FROM VDAPDV") + ":" + Linhas("SELECT COUNT(*) FROM LANC_FIN WHERE IDLANCTELAS = 'C'"));
         }
     }
 }

@@ -55,7 +55,7 @@ namespace PdvSales
                         + " INNER JOIN PLANO_CONTAS P ON P.IDPLANOCONTAS = F.IDPLANOCONTAS INNER JOIN CDCENTROCUSTO C ON C.IDCENTROCUSTO = F.IDCENTROCUSTO WHERE F.CODFORMA = " + Venda.FinancList[i].CodFormaPgto.ToString();
 
                     ds = DataManager.MainDatabase.AsDataset(SQL, "SQL");
-                    //coditem==594 :Para consórcio os dados utilizados são da administradora
+                    //coditem==594 :Para consórcio os dados utilizados são da administradora (a operação é a da forma de pagamento)
                     DataSet dsadmconsorcio = new DataSet();
                     string SQL2 = " SELECT A.CODPLANOCONTAPAGAR, P.SUP_ID,A.CODCENTROCUSTOPAGAR,P.DESCRICAO AS PLANOCONTAS,C.DESCRICAO AS CENTROCUSTO FROM CDADMINISTRADORAS A "
                         + " INNER JOIN PLANO_CONTAS P ON P.IDPLANOCONTAS = A.CODPLANOCONTAPAGAR INNER JOIN CDCENTROCUSTO C ON C.IDCENTROCUSTO = A.CODCENTROCUSTOPAGAR WHERE A.CODADMINISTRADORA = " + Venda.FinancList[i].IDAdministradora.ToString();
@@ -87,7 +87,7 @@ namespace PdvSales
 
                     if (Venda.FinancList[i].TipoTrans == _Financeiro._TipoTrans.Credito && Venda.FinancList[i].IDAdministradora > 0 && CodAdministradora == 594)
                     {
-                        CodOperacao = ConvertValue.ToInt("CODOPERACAO", dsadmconsorcio);
+                        CodOperacao = ConvertValue.ToInt("CODOPERACAO", ds);
                         IDPlanoConta = ehRecarga && CodPlanoCreditoConta > 0 ? CodPlanoCreditoConta : ConvertValue.ToInt("CODPLANOCONTAPAGAR", dsadmconsorcio);
                         IDCentroCusto = ConvertValue.ToInt("CODCENTROCUSTOPAGAR", dsadmconsorcio);
                         PlanoContas = ConvertValue.ToString("PLANOCONTAS", dsadmconsorcio);
@@ -148,7 +148,7 @@ namespace PdvSales
                     else
                     {
                         Functions2.PreenchelstErros("[ VDA ] [ ERRO AO GRAVAR FINANCEIRO ]  ");
-                        apagaGravacaoParcialArquivo(IdPdv);
+                        apagaGravacaoParcialArquivo(IdPdv, idFin, Venda.InfoVenda.DadosCliente.CodCli);
                         return false;
                     }
                 }
@@ -262,6 +262,7 @@ namespace PdvSales
                             string NewValor = (vlrsaldo + Fin.VlrTit).ToString().Replace(',', '.');
                             Retorno = DataManager.MainDatabase.ToModify(@"UPDATE CDCONTACORR SET SALDO = '" + NewValor + "', DTALTER = '" + DtHrAtual.ToShortDateString() + "', HRALTER = '" + DtHrAtual.TimeOfDay.ToString() + "' WHERE CODCONTA = " + codconta.ToString());
                         }
+                        if (!Retorno) return false;
                     }
                     if (contaAssinada)
                     {
@@ -497,7 +498,8 @@ namespace PdvSales
                         }
                     }
 
-                    Functions2.EnviarComandoServico(DataManager.MainDatabase.ConnectionParams, DataManager.Empresa.CNPJ, ComandoServico.FechamentoCaixa, intIdFechamento);
+                    if (blnSucesso)
+                        Functions2.EnviarComandoServico(DataManager.MainDatabase.ConnectionParams, DataManager.Empresa.CNPJ, ComandoServico.FechamentoCaixa, intIdFechamento);
                 }
                 else
                 {
