@@ -224,6 +224,13 @@ namespace Testes
             Assert.Contains(Functions2.listaErros, l => l.EndsWith("[ VDA ] [ NULO ]  pdv1_105.vda"));
             Assert.Equal("1:2", Linhas("SELECT COUNT(DISTINCT V.IDVDAPDV), COUNT(*) FROM VDAPDV V JOIN VDAPDVITEM USING (IDVDAPDV)"));
             Assert.Equal("98.0000", Linhas("SELECT ESTOATU FROM CDPRODUTOS WHERE CODBARRA = '" + Refri + "'"));
+
+            // Erro do banco ao validar os itens: a venda fica na pasta para a próxima passada e o erro aparece.
+            db.ToModify("ALTER TABLE CDPRODUTOS RENAME COLUMN SERVICO TO SERVICO_FORA");
+            Gravar("pdv1_106.vda", Venda(106, Item(Refri, 1, 5)));
+            Ciclo();
+            Assert.True(File.Exists(Path.Combine(pasta, "pdv1_106.vda")));
+            Assert.Contains(Functions2.listaErros, l => l.EndsWith("[ VDA ] [ NÃO PROCESSADO ]  pdv1_106.vda"));
         }
 
         [Fact]
@@ -254,6 +261,25 @@ namespace Testes
             Ciclo();
             Assert.Equal(new[] { "pdv1_102.inf", "pdv1_102.vda" }, Arquivos("NaoProcessados"));
             Assert.Equal("1:1", Linhas("SELECT COUNT(*) FROM VDAPDV") + ":" + Linhas("SELECT COUNT(*) FROM LANC_FIN WHERE IDLANCTELAS = 'C'"));
+        }
+
+        [Fact]
+        public void VendaDeTreinamentoQueNaoAtualizaVaiParaNaoProcessadosEDepoisAtualiza()
+        {
+            Assert.True(db.ToModify("INSERT INTO VDAPDV (CODPDV, COO, TIPO, ID_EXTERNO, DTMOVTO) VALUES (1, 0, 0, 7, '2024-03-15');" +
+                "ALTER TABLE VDAPDV RENAME COLUMN AMBIENTE TO AMBIENTE_FORA"), db.LastError);
+            var treino = Venda(101, Item(Refri, 1, 5));
+            treino.InfoVenda.Id_Externo = 7;
+            Gravar("pdv1_101.vda", treino);
+            Ciclo();
+            Assert.Equal(new[] { "pdv1_101.vda" }, Arquivos("NaoProcessados"));
+            Assert.Contains(Functions2.listaErros, l => l.EndsWith("[ VDA ] [ NÃO PROCESSADO ]  pdv1_101.vda"));
+
+            db.ToModify("ALTER TABLE VDAPDV RENAME COLUMN AMBIENTE_FORA TO AMBIENTE");
+            Functions2.MoverArquivosNaoProcessados();
+            Ciclo();
+            Assert.Empty(Directory.GetFiles(pasta));
+            Assert.Equal("101:1:7", Linhas("SELECT COO, TIPO, ID_EXTERNO FROM VDAPDV"));
         }
     }
 }

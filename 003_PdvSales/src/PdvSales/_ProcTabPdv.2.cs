@@ -480,6 +480,12 @@ namespace PdvSales
                                             File.Delete(arquivos[i]); //Deleta arquivo da pasta.
                                             Functions2.PreenchelstProcessos("[ VDA ] [ PROCESSADO ]  " + Path.GetFileName(arquivos[i]));
                                         }
+                                        else
+                                        {
+                                            CuponsProcessados.RemoveAt(CuponsProcessados.Count - 1);
+                                            EnviaNaoProcessados(arquivos[i]);
+                                            exibeErroGravaLog(new List<string>() { "[ VDA ] [ ERRO AO ATUALIZAR AS INFORMAÇÕES ]", "[ VDA ] [ NÃO PROCESSADO ]  " + Path.GetFileName(arquivos[i]) });
+                                        }
                                     }
                                     else //Não é vda de treinamento
                                     {
@@ -527,9 +533,10 @@ namespace PdvSales
                             exibeErroGravaLog(new List<string>() { "[ VDA ] [ ARQUIVO JÁ PROCESSADO ANTERIORMENTE ]", "[ VDA ] [ NÃO PROCESSADO ]  " + Path.GetFileName(arquivos[i]) });
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         //Tenta processar o próximo arquivo
+                        exibeErroGravaLog(new List<string>() { "[ VDA ] [ ERRO AO PROCESSAR O ARQUIVO ] " + ex.Message, "[ VDA ] [ NÃO PROCESSADO ]  " + Path.GetFileName(arquivos[i]) });
                     }
                 }
 

@@ -89,7 +89,10 @@ namespace PdvSales
                                 Functions2.PreenchelstProcessos("[ MP ] [ NÃO PROCESSADO ] " + Path.GetFileName(filesList[i]));
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            exibeErroGravaLog(new List<string>() { "[ MAP ] [ ERRO AO PROCESSAR O ARQUIVO ] " + ex.Message, "[ MAP ] [ NÃO PROCESSADO ]  " + Path.GetFileName(filesList[i]) });
+                        }
                     }
 
                 }
