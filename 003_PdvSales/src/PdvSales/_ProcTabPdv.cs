@@ -636,7 +636,7 @@ namespace PdvSales
                                         if (diavctofatcard == 0) dtvenc_calculado = ConvertType.ToString(drFin["DTVENCIMENTO"]);
                                         else if (diavctofatcard >= diaatual)
                                         {
-                                            dtvenc_calculado = System.Math.Min(diavctofatcard, System.DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
+                                            dtvenc_calculado = Math.Min(diavctofatcard, DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
                                         }
                                         else
                                         {
@@ -645,7 +645,7 @@ namespace PdvSales
                                             _mes = mes.ToString().Length > 1 ? mes.ToString() : "0" + mes.ToString();
                                             _ano = ano.ToString();
 
-                                            dtvenc_calculado = System.Math.Min(diavctofatcard, System.DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
+                                            dtvenc_calculado = Math.Min(diavctofatcard, DateTime.DaysInMonth(ano, mes)).ToString() + "/" + _mes + "/" + _ano;
                                         }
                                     }
                                     else
