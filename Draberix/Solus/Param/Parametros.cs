@@ -105,7 +105,7 @@ namespace Draberix.Solus.Param
             sql.AddField("DH_ATUAL", enmTypeDateField.DateTime, DtAtual);
             sql.AddField("NRCICLOATUPARAM", NrCicloAtuParam);
             sql.AddField("REFAZERATU", RefazerAtu);
-            if (!sql.Update("")) throw new Exception(db.LastError);
+            sql.Update("");
         }
     }
 
