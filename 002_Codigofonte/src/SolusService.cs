@@ -21,7 +21,7 @@ namespace Draberix.Solus.Service {
                 }
             }
             catch (Exception ex) {
-                SolusServiceAppSession.Log.WriteEntry(ex.Message.ToString() + DateTime.Now.ToShortDateString());
+                SolusServiceAppSession.Log.WriteEntry(ex.Message + DateTime.Now.ToShortDateString());
                 return;
             }
         }

@@ -134,7 +134,7 @@ namespace Draberix.Solus.Service.Models
                                 " (I.CODGENERO = GR.CODGENERO AND I.CODGRUPO = GR.CODGRUPO) " +
                                 " WHERE " +
                                 " (V.CODPDV = " + fechamento.PDV + " OR V.CODPDV = " + GetCodPdvTreinamento(fechamento.PDV) + ") " +
-                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = 100 " +
+                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = " + (byte)enmTipoMovimentoPDV.Venda +
                                 " AND V.DHEMISSAO >= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtUltimaAbertura)) +
                                 " AND V.DHEMISSAO <= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtFechamento)) +
                                 " GROUP BY I.CANCELADO, I.CODGENERO, GE.DESCRICAO");
@@ -169,7 +169,7 @@ namespace Draberix.Solus.Service.Models
                                 " (I.CODGENERO = GR.CODGENERO AND I.CODGRUPO = GR.CODGRUPO) " +
                                 " WHERE " +
                                 " (V.CODPDV = " + fechamento.PDV + " OR V.CODPDV = " + GetCodPdvTreinamento(fechamento.PDV) + ") " +
-                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = 100 " +
+                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = " + (byte)enmTipoMovimentoPDV.Venda +
                                 " AND V.DHEMISSAO >= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtUltimaAbertura)) +
                                 " AND V.DHEMISSAO <= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtFechamento)) +
                                 " GROUP BY I.CANCELADO, I.CODGENERO, GE.DESCRICAO, I.CODGRUPO, GR.GRUPO ");
@@ -210,7 +210,7 @@ namespace Draberix.Solus.Service.Models
                                 " (I.CODGENERO = SU.CODGENERO AND I.CODGRUPO = SU.CODGRUPO AND I.CODSUBGRUPO = SU.CODSUBGRUPO) " +
                                 " WHERE " +
                                 " (V.CODPDV = " + fechamento.PDV + " OR V.CODPDV = " + GetCodPdvTreinamento(fechamento.PDV) + ") " +
-                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = 100 " +
+                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = " + (byte)enmTipoMovimentoPDV.Venda +
                                 " AND V.DHEMISSAO >= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtUltimaAbertura)) +
                                 " AND V.DHEMISSAO <= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtFechamento)) +
                                 " GROUP BY I.CANCELADO, I.CODGENERO, GE.DESCRICAO, I.CODGRUPO, GR.GRUPO, I.CODSUBGRUPO, SU.DESCRICAO ");
@@ -248,7 +248,7 @@ namespace Draberix.Solus.Service.Models
                                 " I.CODBARRA = PROD.CODBARRA " +
                                 " WHERE " +
                                 " (V.CODPDV = " + fechamento.PDV + " OR V.CODPDV = " + GetCodPdvTreinamento(fechamento.PDV) + ") " +
-                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = 100 " +
+                                " AND V.CODOPER = " + fechamento.CODOPER + " AND V.CODMOVIMENTO = " + (byte)enmTipoMovimentoPDV.Venda +
                                 " AND V.DHEMISSAO >= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtUltimaAbertura)) +
                                 " AND V.DHEMISSAO <= " + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtFechamento)) +
                                 " GROUP BY I.CANCELADO, I.CODGENERO, GE.DESCRICAO, I.CODGRUPO, GR.GRUPO,I.CODBARRA, PROD.DESCRICAO ");
@@ -332,7 +332,7 @@ namespace Draberix.Solus.Service.Models
                                     + " WHERE "
                                     + " V.CANCELADO = 'N' AND "
                                     + " I.CANCELADO = 'N' AND "
-                                    + " V.CODMOVIMENTO = 100 AND "
+                                    + " V.CODMOVIMENTO = " + (byte)enmTipoMovimentoPDV.Venda + " AND "
                                     + " (V.CODPDV = " + fechamento.PDV + " OR V.CODPDV = " + GetCodPdvTreinamento(fechamento.PDV) + ") AND "
                                     + " V.DHEMISSAO >=  "
                                     + Dbu.QuotedStr(Db.getDbDateValue(enmTypeDateField.DateTimeField, dtUltimaAbertura)) + " AND "
@@ -413,7 +413,6 @@ namespace Draberix.Solus.Service.Models
             try
             {
             TimeSpan result = new TimeSpan();
-            TimeSpan totalPermanencia;
 
             DataSet ds = Db.AsDataset(" SELECT HRPERMANENCIA FROM CMTCOMANDAVDA "
                                     + " WHERE "
@@ -429,8 +428,7 @@ namespace Draberix.Solus.Service.Models
                     {
                         DateTime totalPermanenciaMesa = ConvertValue.ToDateTime("HRPERMANENCIA", i, ds);
                         TimeSpan timeSpan = new TimeSpan(totalPermanenciaMesa.Hour, totalPermanenciaMesa.Minute, totalPermanenciaMesa.Second);
-                        totalPermanencia = result.Add(timeSpan);
-                        result = totalPermanencia;
+                        result = result.Add(timeSpan);
                     }
                 }
 
