@@ -38,7 +38,7 @@ namespace PdvSales
                 assinfo.Title,
                 "Versão " + assinfo.Version,
                 assinfo.Product,
-                Properties.Resources.SplashSYNOZA,
+                Properties.Resources.SplashSTV,
                 false);
             launcher.AddProgress("Conectando banco de dados...");
 

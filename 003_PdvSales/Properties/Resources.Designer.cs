@@ -1,0 +1,98 @@
+namespace PdvSales.Properties
+{
+      // Esta classe de Recursos fortemente tipada foi gerada automaticamente
+      // pela classe StronglyTypedResourceBuilder
+      // através de uma ferramenta como ResGen ou Visual Studio.
+      // Para adicionar ou remover um associado, edite o arquivo .ResX e execute ResGen novamente
+      // com a opção /str ou recrie o projeto do VS.
+      /// <summary>
+      ///   Uma classe de recurso fortemente tipado, para pesquisar cadeias de caracteres localizadas etc.
+      /// </summary>
+      // Essa classe foi gerada automaticamente pela classe StronglyTypedResourceBuilder
+      // classe através de uma ferramenta como ResGen ou Visual Studio.
+      // Para adicionar ou remover um membro, edite o arquivo .ResX e execute ResGen
+      // novamente com a opção /str ou recrie o projeto do VS.
+      [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0"), global::System.Diagnostics.DebuggerNonUserCodeAttribute(), global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+      internal class Resources
+      {
+
+            private static global::System.Resources.ResourceManager resourceMan;
+
+            private static global::System.Globalization.CultureInfo resourceCulture;
+
+            [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+            internal Resources()
+            {
+            }
+
+            /// <summary>
+            ///   Retorna a instância da classe ResourceManager armazenada em cache por esta classe.
+            /// </summary>
+            [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+            internal static global::System.Resources.ResourceManager ResourceManager
+            {
+                  get
+                  {
+                        if ((resourceMan == null))
+                        {
+                              global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("PdvSales.Properties.Resources", typeof(Resources).Assembly);
+                              resourceMan = temp;
+                        }
+                        return resourceMan;
+                  }
+            }
+
+            /// <summary>
+            ///   Substitui a propriedade CurrentUICulture do thread atual para todas as
+            ///   pesquisas de recursos usando esta classe de recurso fortemente tipada.
+            /// </summary>
+            [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+            internal static global::System.Globalization.CultureInfo Culture
+            {
+                  get
+                  {
+                        return resourceCulture;
+                  }
+                  set
+                  {
+                        resourceCulture = value;
+                  }
+            }
+
+            /// <summary>
+            ///   Pesquisa um recurso localizado do tipo System.Drawing.Bitmap.
+            /// </summary>
+            internal static System.Drawing.Bitmap buscapesq
+            {
+                  get
+                  {
+                        object obj = ResourceManager.GetObject("buscapesq", resourceCulture);
+                        return ((System.Drawing.Bitmap)(obj));
+                  }
+            }
+
+            /// <summary>
+            ///   Pesquisa um recurso localizado do tipo System.Drawing.Bitmap.
+            /// </summary>
+            internal static System.Drawing.Bitmap SplashSTV
+            {
+                  get
+                  {
+                        object obj = ResourceManager.GetObject("SplashSTV", resourceCulture);
+                        return ((System.Drawing.Bitmap)(obj));
+                  }
+            }
+
+            /// <summary>
+            ///   Pesquisa um recurso localizado do tipo System.Drawing.Icon semelhante a (Icon).
+            /// </summary>
+            internal static System.Drawing.Icon STV
+            {
+                  get
+                  {
+                        object obj = ResourceManager.GetObject("STV", resourceCulture);
+                        return ((System.Drawing.Icon)(obj));
+                  }
+            }
+      }
+}
