@@ -17,26 +17,26 @@ namespace PdvSales
                 {
                     #region mover filesinfs
 
-                    string neninf = fi[i].Substring(0, fi[i].Length - 3) + "inf";
+                    string arquivoInf = fi[i].Substring(0, fi[i].Length - 3) + "inf";
 
-                    int? idEmpresa = null;
-                    int? pdv = null;
-                    int? doc = null;
+                    int? idVdaPdv = null;
+                    int? codCli = null;
+                    int? idFin = null;
 
-                    string codrec = null;
-                    string cdpdv = null;
-                    string nrdoc = null;
+                    string idVdaPdvInf = null;
+                    string codCliInf = null;
+                    string idFinInf = null;
 
                     _ProcTabPdv pTabPdvs = new _ProcTabPdv();
-                    pTabPdvs.Ler_INF(neninf, out codrec, out cdpdv, out nrdoc);
+                    pTabPdvs.Ler_INF(arquivoInf, out idVdaPdvInf, out codCliInf, out idFinInf);
 
-                    if (!String.IsNullOrEmpty(codrec) && !String.IsNullOrEmpty(cdpdv) && !String.IsNullOrEmpty(nrdoc))
+                    if (!String.IsNullOrEmpty(idVdaPdvInf) && !String.IsNullOrEmpty(codCliInf) && !String.IsNullOrEmpty(idFinInf))
                     {
-                        idEmpresa = ConvertValue.ToInt(codrec);
-                        pdv = ConvertValue.ToInt(cdpdv);
-                        doc = ConvertValue.ToInt(nrdoc);
+                        idVdaPdv = ConvertValue.ToInt(idVdaPdvInf);
+                        codCli = ConvertValue.ToInt(codCliInf);
+                        idFin = ConvertValue.ToInt(idFinInf);
 
-                        pTabPdvs.apagaGravacaoParcialArquivo(idEmpresa.Value, doc, pdv);
+                        pTabPdvs.apagaGravacaoParcialArquivo(idVdaPdv.Value, idFin, codCli);
                     }
                     #endregion
 

@@ -464,8 +464,7 @@ namespace PdvSales
                                 }
                                 else
                                 {
-                                    //Busca CNAE do cliente na  venda                                    
-                                    int? id_cad_cli_cnae = null;
+                                    int? idFinanceiro = null;
                                         
                                     //Gravação dos dados de venda.
                                     int? codCliente = venda.InfoVenda.DadosCliente.CodCli;
@@ -490,7 +489,7 @@ namespace PdvSales
                                     else //Não é vda de treinamento
                                     {
                                         //Grava VDA no datamodulo
-                                        if (GravarVdaPdv(out id_venda, venda, out id_cad_cli_cnae, false, false))
+                                        if (GravarVdaPdv(out id_venda, venda, out idFinanceiro, false, false))
                                         {
                                             File.Delete(arquivos[i]); //Deleta arquivo da pasta.
                                             Functions2.PreenchelstProcessos("[ VDA ] [ PROCESSADO ]  " + Path.GetFileName(arquivos[i]));
@@ -498,7 +497,7 @@ namespace PdvSales
                                         else
                                         {
                                             CuponsProcessados.RemoveAt(CuponsProcessados.Count - 1);
-                                            EnviaNaoProcessados(arquivos[i], id_venda, codCliente, id_cad_cli_cnae);
+                                            EnviaNaoProcessados(arquivos[i], id_venda, codCliente, idFinanceiro);
                                             exibeErroGravaLog(new List<string>() { "[ VDA ] [ ERRO AO GRAVAR AS INFORMAÇÕES ]", "[ VDA ] [ NÃO PROCESSADO ]  " + Path.GetFileName(arquivos[i]) });
                                         }
 

@@ -352,7 +352,7 @@ namespace PdvSales
             {
                 bool Retorno = false;
                 Functions2.Log.ExibeErro("Total do Mapa Resumo = " + MP.Total.Liquido.ToString());
-                var udi = Functions2.GeneratorID("CDMAPARESUMO", "ID");
+                var idMapa = Functions2.GeneratorID("CDMAPARESUMO", "ID");
 
                 DataManager.SqlAssistant.Clear();
                 DataManager.SqlAssistant.Table = "CDMAPARESUMO";
@@ -396,7 +396,7 @@ namespace PdvSales
                 DataManager.SqlAssistant.AddField("TOTCANCNFISCAL", MP.Total.CancelamentoNF);
                 DataManager.SqlAssistant.AddField("DTALTER", enmTypeDateField.WithHour, DataManager.DtHrAtual());
                 DataManager.SqlAssistant.AddField("HRALTER", enmTypeDateField.onlyTime, DataManager.DtHrAtual());
-                DataManager.SqlAssistant.AddField("IDSERVER", this.getIdServer("CDMAPARESUMO", udi));
+                DataManager.SqlAssistant.AddField("IDSERVER", this.getIdServer("CDMAPARESUMO", idMapa));
                 DataManager.SqlAssistant.AddField("ENVIADO", "N");
 
                 Retorno = DataManager.SqlAssistant.Insert("ID");

@@ -462,8 +462,8 @@ namespace PdvSales
                     if ((vlrVdaTotal > 0 || fech.TotalAbertura > 0 || fech.TotalSuprimento > 0) && fech.Formas.Count == 0) continue;
 
                     Int32 idVda = 0;
-                    Int32? idVendaFiscal = 0;
-                    if (this.GravarVdaPdv(out idVda, vda, out idVendaFiscal, true, false))
+                    Int32? idFinanceiro = 0;
+                    if (this.GravarVdaPdv(out idVda, vda, out idFinanceiro, true, false))
                     {
                         if (GravarFechamento(fech))
                         {

@@ -67,8 +67,8 @@ namespace PdvSales
                     }
 
                     int idVenda = 0;
-                    int? paf = 0;
-                    if (GravarVdaPdv(out idVenda, vda, out paf, true, false))
+                    int? idFinanceiro = 0;
+                    if (GravarVdaPdv(out idVenda, vda, out idFinanceiro, true, false))
                     {
                         if (!AtualizaSangriaProcessada(rowSangria["id_pdv_sangria"].ToInt32()))
                         {
@@ -424,8 +424,8 @@ namespace PdvSales
                     }
 
                     int idVenda = 0;
-                    int? paf = 0;
-                    if (GravarVdaPdv(out idVenda, vda, out paf, true, true))
+                    int? idFinanceiro = 0;
+                    if (GravarVdaPdv(out idVenda, vda, out idFinanceiro, true, true))
                     {
                         if (!AtualizaRecargaProcessada(id_cnf))
                         {

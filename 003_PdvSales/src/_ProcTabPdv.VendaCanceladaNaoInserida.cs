@@ -367,10 +367,10 @@ namespace PdvSales
                                     dt_item = dr.CopyToDataTable();
                                     foreach (DataRow row_item in dt_item.Rows)
                                     {
-                                        string desc_aliuota = "";
+                                        string codSitTrib = "";
                                         string COD_TRIBUTACAO = ConvertType.ToString(row_item["COD_TRIBUTACAO"]);
                                         string COD_ORIGEM_ICMS = ConvertType.ToString(row_item["COD_ORIGEM_ICMS"]);
-                                        desc_aliuota = COD_ORIGEM_ICMS + COD_TRIBUTACAO;
+                                        codSitTrib = COD_ORIGEM_ICMS + COD_TRIBUTACAO;
                                         if (!row_item["CANCELADO"].AsString().ToBool())
                                             sum_item += ConvertType.ToDecimal(row_item["vlr_liquido"]);
                                         Prod obj = new Prod();
@@ -414,7 +414,7 @@ namespace PdvSales
                                         obj.CodGenero = ConvertType.ToInt32(row_item["GENERO"]);
                                         obj.CodGrupo = ConvertType.ToInt32(row_item["GRUPO"]);
                                         obj.CodSubGrupo = ConvertType.ToInt32(row_item["SUBGRUPO"]);
-                                        obj.SitTrib = desc_aliuota;
+                                        obj.SitTrib = codSitTrib;
                                         obj.CodPedido = Draberix.Framework.Core.ConvertType.ToInt32(row_item["cod_pedido"]);
                                         obj.CodComanda = Draberix.Framework.Core.ConvertType.ToInt32(row_item["cod_comanda"]);
                                         obj.JustificativaCancelamento = row_item["justificativa_cancelamento"].AsString();
@@ -538,8 +538,8 @@ namespace PdvSales
                                 }
                             }
                             idVenda = 0;
-                            int? CODMOVESTOQUE = 0;
-                            if (GravarVdaPdv(out idVenda, objVendaPdv, out CODMOVESTOQUE, true, false))
+                            int? idFinanceiro = 0;
+                            if (GravarVdaPdv(out idVenda, objVendaPdv, out idFinanceiro, true, false))
                             {
                                 AtualizaFormasPgtoPedido(id_venda);
                                 if (objVendaPdv.Cancelado)

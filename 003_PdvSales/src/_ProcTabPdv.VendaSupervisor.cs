@@ -414,15 +414,15 @@ namespace PdvSales
                     }
                     else
                     {
-                        int _cod_tmp = 0;
+                        int idVdaTreinamento = 0;
 
-                        if (_idv != 0 && getExistenciaCupomTreinamento(VdaPDV, out _cod_tmp))
+                        if (_idv != 0 && getExistenciaCupomTreinamento(VdaPDV, out idVdaTreinamento))
                         {
-                            Functions2.Log.logEv.Save("ln = 1927; Venda modo treinamento localizada id_pdv_venda_cf = " + _idv + " idvdapdv = " + _cod_tmp + " codpdv =" + VdaPDV.InfoCaixa.PDV);
+                            Functions2.Log.logEv.Save("ln = 1927; Venda modo treinamento localizada id_pdv_venda_cf = " + _idv + " idvdapdv = " + idVdaTreinamento + " codpdv =" + VdaPDV.InfoCaixa.PDV);
 
-                            if (AtualizarVdaPdv(VdaPDV, _cod_tmp))
+                            if (AtualizarVdaPdv(VdaPDV, idVdaTreinamento))
                             {
-                                Functions2.Log.logEv.Save("ln = 1931; Venda modo treinamento atualizada no solus id_pdv_venda_cf = " + _idv + " idvdapdv = " + _cod_tmp + " codpdv =" + VdaPDV.InfoCaixa.PDV);
+                                Functions2.Log.logEv.Save("ln = 1931; Venda modo treinamento atualizada no solus id_pdv_venda_cf = " + _idv + " idvdapdv = " + idVdaTreinamento + " codpdv =" + VdaPDV.InfoCaixa.PDV);
 
                                 if (AtualizaVendaModoTreinamentoParaFiscal(_idv))
                                 {
@@ -430,7 +430,7 @@ namespace PdvSales
                                 }
                                 else
                                 {
-                                    Functions2.Log.logEv.Save("ln = 1946; Venda modo treinamento não foi atualizada para update_venda_fiscal = 0  no supervisor_pdv id_pdv_venda_cf = " + _idv + " idvdapdv = " + _cod_tmp + " codpdv =" + VdaPDV.InfoCaixa.PDV);
+                                    Functions2.Log.logEv.Save("ln = 1946; Venda modo treinamento não foi atualizada para update_venda_fiscal = 0  no supervisor_pdv id_pdv_venda_cf = " + _idv + " idvdapdv = " + idVdaTreinamento + " codpdv =" + VdaPDV.InfoCaixa.PDV);
                                     return false;
                                 }
 
@@ -719,9 +719,9 @@ namespace PdvSales
 
                         // Gravação da venda a partir das variaveis preenchidas acima.
                         idvdapdv = 0;
-                        int? codOperCanc = 0;
+                        int? idFinanceiro = 0;
 
-                        if (GravarVdaPdv(out idvdapdv, VdaPDV, out codOperCanc, true, false))
+                        if (GravarVdaPdv(out idvdapdv, VdaPDV, out idFinanceiro, true, false))
                         {
                             AtualizaFormasPgtoPedido(_idv);
                             if (VdaPDV.Cancelado)

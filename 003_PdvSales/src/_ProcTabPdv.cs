@@ -616,8 +616,8 @@ namespace PdvSales
                     vp.Valores.Pago = ConvertType.ToDecimal(dr["vlr_total"]);
 
                     int idVDa = 0;
-                    int? idAb = 0;
-                    if (GravarVdaPdv(out idVDa, vp, out idAb, true, false))
+                    int? idFinanceiro = 0;
+                    if (GravarVdaPdv(out idVDa, vp, out idFinanceiro, true, false))
                     {
                         if (!AtualizaAberturaProcessada(ConvertType.ToInt32(dr["id_pdv_abertura_caixa"]), ConvertType.ToInt32(dr["id_pdv_suprimento"])))
                         {
@@ -719,8 +719,8 @@ namespace PdvSales
                     }
 
                     int idVDa = 0;
-                    int? idAb = 0;
-                    if (GravarVdaPdv(out idVDa, vp, out idAb, true, false))
+                    int? idFinanceiro = 0;
+                    if (GravarVdaPdv(out idVDa, vp, out idFinanceiro, true, false))
                     {
                         if (!AtualizaSuprimentoProcessado(ConvertType.ToInt32(dr["id_pdv_suprimento"])))
                         {
