@@ -209,7 +209,7 @@ namespace PdvSales
                     mapaResumo.Data = Draberix.Framework.Core.ConvertType.ToDateTime(row["DTMAPA"]);
                     mapaResumo.GTInicial = Draberix.Framework.Core.ConvertType.ToDecimal(row["GTINICIAL"]);
                     mapaResumo.GTTotal = Draberix.Framework.Core.ConvertType.ToDecimal(row["GTTOTAL"]);
-                    mapaResumo.NrECF = Draberix.Framework.Core.ConvertType.ToInt32(numecf);
+                    mapaResumo.NrECF = numecf;
                     mapaResumo.NrReducoes = Draberix.Framework.Core.ConvertType.ToInt32(row["NRREDUCOES"]);
                     mapaResumo.PDV = Draberix.Framework.Core.ConvertType.ToInt32(row["PDV"]);
                     mapaResumo.CoReinicio = Draberix.Framework.Core.ConvertType.ToInt32(row["REINICIO"]);

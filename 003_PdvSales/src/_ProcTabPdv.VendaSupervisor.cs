@@ -286,7 +286,7 @@ namespace PdvSales
                     VdaPDV.Cancelado = ConvertType.ToBool(drVda["CANCELADO"]);
                     VdaPDV.Regime_Incidencia_Empresa = drVda["REGIME_INCIDENCIA"].AsString();
                     VdaPDV.Regime_Tributacao_Empresa = drVda["REGIME_TRIBUTACAO"].AsString();
-                    VdaPDV.AliqImpCFSN_Empresa = ConvertType.ToDecimal((drVda["ALIQIMPCFSN"]));
+                    VdaPDV.AliqImpCFSN_Empresa = ConvertType.ToDecimal(drVda["ALIQIMPCFSN"]);
 
                     string CNPJCli = "";
                     string CPFCli = "";
